@@ -185,7 +185,8 @@ namespace DAWCito.Player
                     Add(Word(words, 1), Word(words, 2));
                     break;
                 case "set":
-                    SetMember(words);
+                case "get":
+                    SetMember(words, verb == "set");
                     break;
                 case "call":
                     Call(words);
@@ -194,7 +195,7 @@ namespace DAWCito.Player
                     quit = true;
                     break;
                 default:
-                    throw new PlayerException("unknown command '" + verb + "': click, pointer, toggle, slide, type, key, wait, show, add, set, call, quit");
+                    throw new PlayerException("unknown command '" + verb + "': click, pointer, toggle, slide, type, key, wait, show, add, set, get, call, quit");
             }
         }
 
@@ -250,17 +251,21 @@ namespace DAWCito.Player
             Console.WriteLine("added " + type.Name + " to " + PathOf(go));
         }
 
-        private void SetMember(List<string> words)
+        /// <summary>set OBJECT COMPONENT FIELD VALUE sets a public field (or property); get OBJECT COMPONENT FIELD shows it.</summary>
+        private void SetMember(List<string> words, bool assign)
         {
             Component component = FindComponent(Find(Word(words, 1)), Word(words, 2));
             string name = Word(words, 3);
             FieldInfo field = component.GetType().GetField(name, BindingFlags.Public | BindingFlags.Instance);
             PropertyInfo property = field == null ? component.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance) : null;
-            if (field == null && (property == null || !property.CanWrite)) throw new PlayerException(component.GetType().Name + " has no public field '" + name + "'");
-            object value = Parse(string.Join(" ", words.Skip(4)), field != null ? field.FieldType : property.PropertyType);
-            if (field != null) field.SetValue(component, value);
-            else property.SetValue(component, value);
-            Console.WriteLine(component.GetType().Name + "." + name + " = " + Format(value));
+            if (field == null && (property == null || (assign && !property.CanWrite))) throw new PlayerException(component.GetType().Name + " has no public field '" + name + "'");
+            if (assign)
+            {
+                object value = Parse(string.Join(" ", words.Skip(4)), field != null ? field.FieldType : property.PropertyType);
+                if (field != null) field.SetValue(component, value);
+                else property.SetValue(component, value);
+            }
+            Console.WriteLine(component.GetType().Name + "." + name + " = " + Format(field != null ? field.GetValue(component) : property.GetValue(component)));
         }
 
         /// <summary>call PATH COMPONENT METHOD ARGS, or call static TYPE METHOD ARGS for a static class.</summary>

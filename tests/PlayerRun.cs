@@ -30,6 +30,34 @@ namespace DAWCito.Tests
             return output.ToString();
         }
 
+        /// <summary>Writes a 16-bit stereo PCM WAV of a sine tone.</summary>
+        public static string WriteWav(string path, double seconds, int sampleRate = 48000)
+        {
+            int frames = (int)(seconds * sampleRate);
+            using (BinaryWriter writer = new BinaryWriter(File.Create(path)))
+            {
+                writer.Write(System.Text.Encoding.ASCII.GetBytes("RIFF"));
+                writer.Write(36 + frames * 4);
+                writer.Write(System.Text.Encoding.ASCII.GetBytes("WAVEfmt "));
+                writer.Write(16);
+                writer.Write((short)1);
+                writer.Write((short)2);
+                writer.Write(sampleRate);
+                writer.Write(sampleRate * 4);
+                writer.Write((short)4);
+                writer.Write((short)16);
+                writer.Write(System.Text.Encoding.ASCII.GetBytes("data"));
+                writer.Write(frames * 4);
+                for (int i = 0; i < frames; i++)
+                {
+                    short value = (short)(8000 * Math.Sin(2 * Math.PI * 440 * i / sampleRate));
+                    writer.Write(value);
+                    writer.Write(value);
+                }
+            }
+            return path;
+        }
+
         /// <summary>A new empty folder, also used as $XDG_CONFIG_HOME so that persistentDataPath lies inside it.</summary>
         public static string NewFolder()
         {
