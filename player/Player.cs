@@ -390,7 +390,8 @@ namespace DAWCito.Player
         private static List<GameObject> HierarchyOrder(GameObject under)
         {
             List<GameObject> ordered = new List<GameObject>();
-            List<GameObject> live = EngineLoop.LiveGameObjects();
+            List<GameObject> all = EngineLoop.LiveGameObjects();
+            HashSet<GameObject> live = new HashSet<GameObject>(all);
             Action<GameObject> visit = null;
             visit = go =>
             {
@@ -398,7 +399,7 @@ namespace DAWCito.Player
                 foreach (Transform child in go.transform.children) if (live.Contains(child.gameObject)) visit(child.gameObject);
             };
             if (under != null) visit(under);
-            else foreach (GameObject root in live.Where(go => (object)go.transform.parent == null)) visit(root);
+            else foreach (GameObject root in all.Where(go => (object)go.transform.parent == null)) visit(root);
             return ordered;
         }
 

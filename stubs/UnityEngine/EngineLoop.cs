@@ -14,8 +14,8 @@ namespace UnityEngine
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly List<Tuple<MonoBehaviour, string, float>> invokes = new List<Tuple<MonoBehaviour, string, float>>();
-        private static readonly List<Object> pendingDestroy = new List<Object>();
-        private static readonly Dictionary<string, MethodInfo> messages = new Dictionary<string, MethodInfo>();
+        private static readonly Queue<Object> pendingDestroy = new Queue<Object>();
+        private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         private static string pendingScene;
 
         /// <summary>Loads a scene by name: the player's scene table.</summary>
@@ -132,19 +132,21 @@ namespace UnityEngine
         internal static void MarkForDestroy(Object obj)
         {
             if (obj is GameObject go) go.pendingDestroy = true;
-            if (!pendingDestroy.Contains(obj)) pendingDestroy.Add(obj);
+            pendingDestroy.Enqueue(obj);
         }
 
         private static void DestroyPending()
         {
+            if (pendingDestroy.Count == 0) return;
             while (pendingDestroy.Count > 0)
             {
-                Object obj = pendingDestroy[0];
-                pendingDestroy.RemoveAt(0);
+                Object obj = pendingDestroy.Dequeue();
                 if (obj.destroyed) continue;
                 if (obj is GameObject go) DestroyGameObject(go);
                 else if (obj is Component component) DestroyComponent(component);
             }
+            gameObjects.RemoveAll(go => go.destroyed);
+            behaviours.RemoveAll(behaviour => behaviour.destroyed);
         }
 
         private static void DestroyGameObject(GameObject go)
@@ -154,7 +156,6 @@ namespace UnityEngine
             foreach (Transform child in go.transform.children.ToArray()) DestroyGameObject(child.gameObject);
             foreach (Component component in go.components.ToArray()) DestroyComponent(component);
             go.destroyed = true;
-            gameObjects.Remove(go);
             Transform parent = go.transform.parent;
             if ((object)parent != null) parent.children.Remove(go.transform);
         }
@@ -169,7 +170,6 @@ namespace UnityEngine
             if (component is MonoBehaviour mono)
             {
                 if (mono.awoken) CallMessage(mono, "OnDestroy");
-                behaviours.Remove(mono);
                 coroutines.ForEach(c => { if (c.owner == mono) c.done = true; });
                 invokes.RemoveAll(call => call.Item1 == (object)mono);
             }
@@ -180,7 +180,7 @@ namespace UnityEngine
         /// <summary>Calls a parameterless method by name, whatever its access, as Unity sends its messages.</summary>
         internal static object CallMessage(MonoBehaviour target, string methodName)
         {
-            string key = target.GetType().FullName + "." + methodName;
+            (Type, string) key = (target.GetType(), methodName);
             if (!messages.TryGetValue(key, out MethodInfo method))
             {
                 for (Type type = target.GetType(); type != null && method == null; type = type.BaseType)
