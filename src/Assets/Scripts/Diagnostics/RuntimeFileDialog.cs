@@ -16,22 +16,22 @@ namespace DAWCito.Diagnostics
 
         public static string OpenInstrumentFile(string title, string initialDirectory)
         {
-            return Open(title, initialDirectory, "WAV, SF2, SFZ or PAT instrument");
+            return Open(title, initialDirectory, "a WAV, SF2, SFZ or PAT instrument");
         }
 
         public static string OpenMidiFile(string title, string initialDirectory)
         {
-            return Open(title, initialDirectory, "MIDI file (.mid)");
+            return Open(title, initialDirectory, "a MIDI file (.mid)");
         }
 
         public static string OpenAudioFile(string title, string initialDirectory)
         {
-            return Open(title, initialDirectory, "audio file (.wav)");
+            return Open(title, initialDirectory, "an audio file (.wav)");
         }
 
         public static string OpenProjectFile(string title, string initialDirectory)
         {
-            return Open(title, initialDirectory, "DAWCito project (.dawcito)");
+            return Open(title, initialDirectory, "a DAWCito project (.dawcito)");
         }
 
         public static string SaveMidiFile(string title, string initialDirectory, string defaultFileName)
@@ -51,7 +51,7 @@ namespace DAWCito.Diagnostics
 
         private static string Open(string title, string initialDirectory, string kind)
         {
-            string path = Ask(title + " - open a " + kind, initialDirectory, null);
+            string path = Ask(title + " - open " + kind, initialDirectory, null);
             if (string.IsNullOrEmpty(path))
             {
                 return string.Empty;
