@@ -11,17 +11,12 @@ namespace DAWCito.Tests
         private const string Manager = "call DawcitoAudioManager DawcitoAudioManager ";
         private const string Sampler = "call DawcitoSamplerTestController DawcitoSamplerTestController ";
 
-        /// <summary>A fresh data folder holding vst3/Synth.vst3 (a bundle folder) and tone.wav (0.1 s, mono).</summary>
+        /// <summary>A fresh data folder holding vst3/Synth.vst3 (a bundle folder) and tone.wav (0.1 s).</summary>
         private static string Input()
         {
             string folder = PlayerRun.NewFolder();
             Directory.CreateDirectory(Path.Combine(folder, "vst3", "Synth.vst3"));
-            using (BinaryWriter w = new BinaryWriter(File.Create(Path.Combine(folder, "tone.wav"))))
-            {
-                w.Write("RIFF".ToCharArray()); w.Write(36 + 9600); w.Write("WAVEfmt ".ToCharArray()); w.Write(16); w.Write((short)1);
-                w.Write((short)1); w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16); w.Write("data".ToCharArray()); w.Write(9600);
-                for (int i = 0; i < 4800; i++) w.Write((short)(Math.Sin(i * 0.05) * 8000));
-            }
+            PlayerRun.WriteWav(Path.Combine(folder, "tone.wav"), 0.1);
             return folder;
         }
 
