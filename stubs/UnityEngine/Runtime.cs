@@ -483,10 +483,22 @@ namespace UnityEngine.SceneManagement
     }
 }
 
+// Imported by Assets/BasicPianoRollController.cs, which uses nothing from them; a namespace is seen from another
+// assembly only through a type in it, so each holds one of Unity's.
 namespace UnityEngine.Audio
 {
+    public class AudioMixer : Object
+    {
+    }
 }
 
 namespace UnityEngine.Rendering
 {
+    public enum ShadowCastingMode
+    {
+        Off,
+        On,
+        TwoSided,
+        ShadowsOnly
+    }
 }
