@@ -1657,6 +1657,7 @@ namespace DAWCito.Diagnostics
         private void SliceNoteAt(float beat, int pitch)
         {
             PianoNoteModel found = FindNoteAt(beat, pitch);
+            beat = SnapBeat(beat);
             if (found == null || beat <= found.startBeat || beat >= found.EndBeat)
             {
                 return;
@@ -1668,7 +1669,7 @@ namespace DAWCito.Diagnostics
             PianoNoteModel right = found.Clone();
             right.noteId = nextNoteId++;
             right.startBeat = SnapBeat(beat);
-            right.durationBeats = Mathf.Max(snapDivisionBeats, originalEnd - beat);
+            right.durationBeats = originalEnd - beat;
             right.selected = true;
             notes.Add(right);
             noteEditOk = true;
