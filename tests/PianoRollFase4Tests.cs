@@ -69,12 +69,6 @@ namespace DAWCito.Tests
             return Encoding.ASCII.GetBytes(text);
         }
 
-        /// <summary>A RIFF/WAVE file, PCM 16-bit mono at 44100 Hz.</summary>
-        private static byte[] Wav(int dataBytes)
-        {
-            return Chunk("RIFF", Ascii("WAVE"), Chunk("fmt ", new byte[] { 1, 0, 1, 0, 0x44, 0xAC, 0, 0, 0x88, 0x58, 1, 0, 2, 0, 16, 0 }), Chunk("data", new byte[dataBytes]));
-        }
-
         [Fact]
         public void StartDrawsTheDemoRollWithKeyboardGridNotesAndVelocityLane()
         {
@@ -169,7 +163,7 @@ namespace DAWCito.Tests
         public void LoadInstrumentReadsWavSfzSf2AndPatThenLoadsTheFirst()
         {
             string folder = PlayerRun.NewFolder();
-            Write(Path.Combine(folder, "samples", "piano.wav"), Wav(8820));
+            PlayerRun.WriteWav(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "samples")).FullName, "piano.wav"), 0.05);
             string sfz = Write(Path.Combine(folder, "strings.sfz"), Ascii("<group>\n<control> default_path=samples/\n<region> sample=piano.wav hikey=71\n<region> sample=piano.wav lokey=72\n"));
             byte[] pdta = new[] { ("phdr", 38 * 3), ("pbag", 8), ("pmod", 10), ("pgen", 4), ("inst", 22 * 2), ("ibag", 8), ("imod", 10), ("igen", 4), ("shdr", 46 * 2) }
                 .SelectMany(c => Chunk(c.Item1, new byte[c.Item2])).ToArray();
@@ -182,7 +176,7 @@ namespace DAWCito.Tests
             AssertAll(output, "Format SF2: Run Bank | presets=2, instruments=1, samples=1, bank=Run Bank",
                 "Format SFZ: strings | regions=2, groups=1, samples=2, default_path=samples/, first sample=piano.wav",
                 "Format PAT: Run Guitar | GF1PATCH version=110, instruments=1, voices=14, waveforms=1",
-                "Format WAV: piano | channels=1, sampleRate=44100, bits=16, frames=4410", "Load Instrument OK: SF2 -> track 2.",
+                "Format WAV: piano | channels=2, sampleRate=48000, bits=16, frames=2400", "Load Instrument OK: SF2 -> track 2.",
                 "\"trackInstruments\":[{\"track\":2,\"path\":\"" + sf2 + "\",\"rootNote\":60,\"format\":\"sf2\"}]");
         }
 
@@ -213,7 +207,7 @@ namespace DAWCito.Tests
         {
             string folder = PlayerRun.NewFolder();
             Write(Path.Combine(folder, "vst3", "Only.vst3"), new byte[4]);
-            Write(Path.Combine(folder, "samples", "tone.wav"), Wav(64));
+            PlayerRun.WriteWav(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "samples")).FullName, "tone.wav"), 0.01);
             string output = Run(new[] { "vst3ScanPath=" + Path.Combine(folder, "vst3"), "sampleInstrumentSearchPath=" + Path.Combine(folder, "samples") },
                 "key F1", "wait 3", "show ChecklistText");
 
