@@ -385,7 +385,7 @@ namespace DAWCito.Diagnostics
                         continue;
 
                     float relative = pattern + step * stepBeats;
-                    if (relative > clip.durationBeats)
+                    if (relative >= clip.durationBeats)
                         continue;
 
                     float startBeat = clip.startBeat + relative;
