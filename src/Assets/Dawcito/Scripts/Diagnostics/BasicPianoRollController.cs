@@ -455,7 +455,7 @@ namespace DAWCito.Diagnostics
 
         private void OnGridVerticalScroll(float value)
         {
-            int maxScroll = Mathf.Max(0, highestMidiNote - lowestMidiNote - MaxLogLines);
+            int maxScroll = Mathf.Max(0, highestMidiNote - lowestMidiNote + 1 - Mathf.Max(12, Mathf.FloorToInt((GridHeight - RulerHeight) / RowHeight)));
             pitchScrollSemitones = Mathf.RoundToInt(value * maxScroll);
             RefreshAll();
         }

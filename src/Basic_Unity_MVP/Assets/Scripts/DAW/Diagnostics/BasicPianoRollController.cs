@@ -517,6 +517,7 @@ namespace DAWCito.Diagnostics
             List<LayerMidiNoteData> targets = GetEditableSelection();
             if (targets.Count < 2)
             {
+                AppendLog("Glue: select at least two notes.");
                 return;
             }
             SaveUndoSnapshot();
@@ -549,6 +550,7 @@ namespace DAWCito.Diagnostics
             List<LayerMidiNoteData> targets = new List<LayerMidiNoteData>(GetEditableSelection());
             if (targets.Count == 0)
             {
+                AppendLog("Split: select a note first.");
                 return;
             }
             SaveUndoSnapshot();
@@ -564,6 +566,7 @@ namespace DAWCito.Diagnostics
             List<LayerMidiNoteData> targets = GetEditableSelection();
             if (targets.Count == 0)
             {
+                AppendLog("Chord: select a note first.");
                 return;
             }
             SaveUndoSnapshot();
@@ -879,6 +882,7 @@ namespace DAWCito.Diagnostics
             List<LayerMidiNoteData> targets = GetEditableSelection();
             if (targets.Count == 0)
             {
+                AppendLog(actionName + ": select a note first.");
                 return;
             }
             SaveUndoSnapshot();
