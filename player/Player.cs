@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -361,7 +362,8 @@ namespace DAWCito.Player
             throw new PlayerException("no pointer event '" + name + "': down, up, click, begindrag, drag, enddrag");
         }
 
-        /// <summary>An object by its name or the end of its path; an active one first, the first in the hierarchy.</summary>
+        /// <summary>An object by its name or the end of its path; an active one first, the first in the hierarchy.
+        /// '*' in a name stands for any characters (LayerRow_*/Name); PATH#N takes the Nth active match.</summary>
         private GameObject Find(string path)
         {
             return TryFind(path) ?? throw new PlayerException("no object '" + path + "'");
@@ -369,9 +371,12 @@ namespace DAWCito.Player
 
         private GameObject TryFind(string path)
         {
-            string suffix = "/" + path.Trim('/');
-            List<GameObject> matches = HierarchyOrder(null).Where(go => ("/" + PathOf(go)).EndsWith(suffix, StringComparison.Ordinal)).ToList();
+            int hash = path.LastIndexOf('#'), nth = 0;
+            if (hash > 0 && int.TryParse(path.Substring(hash + 1), out nth)) path = path.Substring(0, hash);
+            Regex suffix = new Regex("/" + Regex.Escape(path.Trim('/')).Replace("\\*", "[^/]*") + "$");
+            List<GameObject> matches = HierarchyOrder(null).Where(go => suffix.IsMatch("/" + PathOf(go))).ToList();
             List<GameObject> active = matches.Where(go => go.activeInHierarchy).ToList();
+            if (nth > 0) return active.ElementAtOrDefault(nth - 1);
             if (active.Count > 1) Console.WriteLine("(" + active.Count + " objects match '" + path + "'; using " + PathOf(active[0]) + ")");
             return active.FirstOrDefault() ?? matches.FirstOrDefault();
         }
