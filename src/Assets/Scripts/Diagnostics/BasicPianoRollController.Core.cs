@@ -252,7 +252,7 @@ namespace DAWCito.Diagnostics
             midiLayerManager.UnloadVSTFromLayer(layer.layerId);
         }
 
-        /// <summary>Loads a WAV, SF2, SFZ or PAT file as the instrument of a native track, with the sampler fallback for WAV.</summary>
+        /// <summary>Loads a WAV, SF2, SFZ or PAT file as the instrument of a native track (in place of its VST3), with the sampler fallback for WAV.</summary>
         private bool LoadInstrumentToNativeTrack(int nativeTrackId, string path, int rootNote)
         {
             if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
@@ -267,6 +267,7 @@ namespace DAWCito.Diagnostics
                 return false;
             }
 
+            audioManager.UnloadVST3ForTrack(nativeTrackId);
             bool ok = audioManager.LoadInstrumentToTrack(nativeTrackId, path, rootNote);
             if (!ok && Path.GetExtension(path).Equals(".wav", StringComparison.OrdinalIgnoreCase))
             {

@@ -665,6 +665,9 @@ namespace DAWCito.Diagnostics
             int trackId =
                 ChannelRackTrackId(channel);
 
+            if (audioManager != null)
+                audioManager.ClearTrackInstrument(trackId);
+
             bool ok =
                 (audioManager != null) &&
                 audioManager.LoadVST3(
