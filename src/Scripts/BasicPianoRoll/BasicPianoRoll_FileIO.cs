@@ -557,6 +557,7 @@ namespace DAWCito.Diagnostics
             DrawVst3BrowserList(vst3BrowserListRoot);
 
             vst3BrowserScrollbar = CreateScrollbar(vst3BrowserRoot, "VST3BrowserScroll", new Vector2(862f, -78f), new Vector2(14f, 498f), true);
+            vst3BrowserScrollbar.direction = Scrollbar.Direction.BottomToTop;
             vst3BrowserScrollbar.size = contentHeight <= 498f ? 1f : Mathf.Clamp01(498f / contentHeight);
             vst3BrowserScrollbar.value = Mathf.Clamp01(vst3BrowserScrollValue);
             vst3BrowserScrollbar.onValueChanged.AddListener(SetVst3BrowserScroll);
