@@ -25,8 +25,8 @@ namespace DAWCito.Tests
             try
             {
                 Directory.SetCurrentDirectory(folder);
-                output = PlayerRun.Scene("basicpianoroll", new string[0],
-                    "click TrackAreaBlock/OpenVST3", "wait 1", "click Plugin_0/LoadVST3", "click TrackAreaBlock/LoadVST3",
+                output = PlayerRun.Scene("basicpianoroll", new[] { "defaultInstrumentPath=" + wav },
+                    "click TrackAreaBlock/PlaySong", "click StopTrackArea", "click StopTrackArea", "click TrackAreaBlock/OpenVST3", "wait 1", "click Plugin_0/LoadVST3", "click TrackAreaBlock/LoadVST3",
                     "click TrackAreaBlock/LoadAudio", wav, "get Clip_1 RectTransform sizeDelta", "get Clip_1/WaveL_0 RectTransform sizeDelta",
                     "click ToolSelect", "pointer click PianoRollShell/Grid 300 100", "click TrackAreaBlock/LoadAudio", text,
                     "get Clip_2 RectTransform anchoredPosition", "get Clip_2 RectTransform sizeDelta", "get Clip_2/WaveL_0 RectTransform sizeDelta",
@@ -45,6 +45,7 @@ namespace DAWCito.Tests
             }
 
             Assert.Contains("\"id\":6404,\"track\":2001,\"name\":\"Lead\"", output);
+            Assert.DoesNotContain("{\"track\":2001,\"path\"", Between(output, "click PlayTrackArea", "click StopTrackArea"));
             Assert.Contains("> get Clip_1 RectTransform sizeDelta\nRectTransform.sizeDelta = {\"x\":172.0,", output);
             Assert.Matches("WaveL_0 RectTransform sizeDelta\nRectTransform.sizeDelta = {\"x\":[0-9.]+,\"y\":6\\.", output);
             Assert.Contains("anchoredPosition = {\"x\":301.0,", output);

@@ -197,7 +197,7 @@ namespace DAWCito.Tests
                 "click Select_2", "VST3 selected: Gamma", "click LoadVST", "ClearTrackInstrument=True, UnloadVST3ForTrack=True.", "", "Load VST replaced current VST3: Gamma",
                 "show VST3ScannerWindow/Status", "Selected: Gamma | Loaded: Gamma", Status, "\"vst3\":[{\"id\":4404,\"track\":2,\"name\":\"Gamma\"",
                 "show VST3ScannerWindow", "! no object 'VST3ScannerWindow'");
-            Assert.Equal(1, Regex.Matches(output, "PluginName_0").Count);
+            Assert.Single(Regex.Matches(output, "PluginName_0"));
             string cache = File.ReadAllText(Regex.Match(output, "Cache saved to (.*VST3Cache.json)").Groups[1].Value);
             AssertAll(cache, "\"roots\": \"" + primary + ";" + secondary + "\"", "\"path\": \"" + gamma + "\"");
         }

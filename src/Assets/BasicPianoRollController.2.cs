@@ -367,6 +367,7 @@ namespace DAWCito.Diagnostics
             {
                 InitEngine();
             }
+            if (audioManager != null) audioManager.ClearTrackInstrument(TrackAreaTrackId(layer));
             bool loaded = audioManager != null && audioManager.LoadVST3(TrackAreaPluginId(layer), selectedVst3Path, TrackAreaTrackId(layer));
             layer.instrumentPath = selectedVst3Path;
             layer.instrumentName = selectedVst3Name;

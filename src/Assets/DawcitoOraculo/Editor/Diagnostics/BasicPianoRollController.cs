@@ -1061,6 +1061,7 @@ namespace DAWCito.Diagnostics
                 new Vector2(12f, TrackAreaLayersListHeight),
                 true
             );
+            trackAreaLayersScrollbar.direction = Scrollbar.Direction.BottomToTop;
 
             trackAreaLayersScrollbar.size =
                 maxScroll <= 0f
