@@ -358,8 +358,10 @@ namespace DAWCito.Player
                 case "begindrag": return EventTriggerType.BeginDrag;
                 case "drag": return EventTriggerType.Drag;
                 case "enddrag": return EventTriggerType.EndDrag;
+                case "enter": return EventTriggerType.PointerEnter;
+                case "exit": return EventTriggerType.PointerExit;
             }
-            throw new PlayerException("no pointer event '" + name + "': down, up, click, begindrag, drag, enddrag");
+            throw new PlayerException("no pointer event '" + name + "': down, up, click, begindrag, drag, enddrag, enter, exit");
         }
 
         /// <summary>An object by its name or the end of its path; an active one first, the first in the hierarchy.

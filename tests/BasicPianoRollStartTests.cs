@@ -10,9 +10,8 @@ namespace DAWCito.Tests
         public void BootHandsOverAndStartLoadsTheDefaultInstrumentAndMidiOrTheFallbackClip()
         {
             string folder = PlayerRun.NewFolder();
-            string wav = Path.Combine(folder, "piano.wav");
+            string wav = PlayerRun.WriteWav(Path.Combine(folder, "piano.wav"), 0.1);
             string mid = Path.Combine(folder, "three.mid");
-            File.WriteAllBytes(wav, Wav());
             File.WriteAllBytes(mid, Midi());
 
             string output = PlayerRun.Scene("boot", new[] { "fadeInSeconds=0.1", "holdSeconds=0.1", "fadeOutSeconds=0.1", "defaultInstrumentPath=" + wav, "defaultMidiPath=" + mid },
@@ -29,30 +28,11 @@ namespace DAWCito.Tests
             Assert.Contains("BPM: 100 | Latency: 10 ms | Buffer: 480 (10 ms) | SR: 48000", scene);
             Assert.Contains("Instrument: WAV piano.wav", scene);
 
-            output = PlayerRun.Scene("basicpianoroll", new string[0], "slide GridVerticalScroll 0.55", "show NoteLayer", "show LogText");
+            output = PlayerRun.Scene("basicpianoroll", new string[0], "slide GridVerticalScroll 0.55", "show NoteLayer", "show LogText",
+                "pointer enter Quant", "show Tooltip");
             Assert.Contains("Fallback MIDI creado en Layer 1.", output);
+            Assert.Contains("Tooltip: Snap selected notes to the current grid.", output);
             Assert.Equal(8, output.Split('\n').Count(line => line.Contains("/NoteLayer/Note_1_")));
-        }
-
-        /// <summary>A short mono 16-bit 48 kHz RIFF/WAVE file.</summary>
-        private static byte[] Wav()
-        {
-            MemoryStream stream = new MemoryStream();
-            BinaryWriter writer = new BinaryWriter(stream);
-            writer.Write("RIFF".ToCharArray());
-            writer.Write(36 + 9600);
-            writer.Write("WAVEfmt ".ToCharArray());
-            writer.Write(16);
-            writer.Write((short)1);
-            writer.Write((short)1);
-            writer.Write(48000);
-            writer.Write(96000);
-            writer.Write((short)2);
-            writer.Write((short)16);
-            writer.Write("data".ToCharArray());
-            writer.Write(9600);
-            writer.Write(new byte[9600]);
-            return stream.ToArray();
         }
 
         /// <summary>A format-0 MIDI file at 100 BPM with D4, F4 and A4, a quarter note each.</summary>

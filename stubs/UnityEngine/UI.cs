@@ -129,20 +129,22 @@ namespace UnityEngine.EventSystems
 
     internal static class PointerDispatch
     {
-        /// <summary>Player: sends a pointer event to the first object, from target up through its parents, with an
-        /// active component that handles it. Returns that object, or null when none does.</summary>
+        /// <summary>Player: sends a pointer event to every active component that handles it on the first object, from
+        /// target up through its parents, that has one. Returns that object, or null when none does.</summary>
         public static GameObject Send(GameObject target, EventTriggerType type, PointerEventData data)
         {
             for (Transform t = target.transform; (object)t != null; t = t.parent)
             {
+                bool handled = false;
                 foreach (Component component in t.gameObject.components.ToArray())
                 {
                     if (component is IPointerEventReceiver receiver && ((Behaviour)component).isActiveAndEnabled && receiver.Receives(type))
                     {
                         receiver.Receive(type, data);
-                        return t.gameObject;
+                        handled = true;
                     }
                 }
+                if (handled) return t.gameObject;
             }
             return null;
         }
