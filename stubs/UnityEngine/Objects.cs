@@ -88,7 +88,7 @@ namespace UnityEngine
         internal bool pendingDestroy;
 
         public string tag { get; set; } = "Untagged";
-        public Transform transform { get; private set; }
+        public Transform transform { get; }
 
         public GameObject(string name) : this(name, Type.EmptyTypes)
         {
@@ -134,16 +134,6 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
-            if (type == typeof(RectTransform))
-            {
-                if (transform is RectTransform existing) return existing;
-                RectTransform rect = new RectTransform { gameObject = this };
-                transform.MoveHierarchyTo(rect);
-                components[components.IndexOf(transform)] = rect;
-                transform = rect;
-                return rect;
-            }
-
             Component component = (Component)Activator.CreateInstance(type, true);
             component.gameObject = this;
             components.Add(component);
@@ -267,15 +257,6 @@ namespace UnityEngine
             if ((object)parentTransform == null) return;
             parentTransform.children.Remove(this);
             parentTransform.children.Add(this);
-        }
-
-        internal void MoveHierarchyTo(Transform replacement)
-        {
-            replacement.parentTransform = parentTransform;
-            if ((object)parentTransform != null) parentTransform.children[parentTransform.children.IndexOf(this)] = replacement;
-            replacement.children.AddRange(children);
-            foreach (Transform child in children) child.parentTransform = replacement;
-            children.Clear();
         }
     }
 
