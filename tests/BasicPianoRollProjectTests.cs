@@ -63,6 +63,7 @@ namespace DAWCito.Tests
             Assert.Contains("{\"id\":2,\"track\":2001,\"path\":\"" + text + "\",\"timelineStartSample\":84000,", play);
             Assert.Contains("Play Only Selected Layer: scheduled 1 note event(s) from beat 0.", output);
             Assert.Contains("{\"id\":5,\"track\":2002,\"path\":\"" + wav + "\",\"timelineStartSample\":0,", output);
+            Assert.DoesNotContain("{\"id\":1,\"track\":2001,", Between(output, "click PlaySelectedTrackAreaLayer", "click StopTrackArea"));
             Assert.Contains("Play Song: scheduled 69 note event(s) from beat 0.", output);
             Assert.Contains("StereoEditStatus: Editing Left", output);
             Assert.Contains("Layer_2/Enabled: [ ]", output);
@@ -120,7 +121,7 @@ namespace DAWCito.Tests
                 "click Mixer_cr_2/Mute", "click Mixer_cr_4/Solo", "slide Mixer_cr_4/Volume 0.7", "slide Mixer_cr_4/Pan 0",
                 "click Mixer_pr_1/Mute", "slide Mixer_pr_1/Volume 0.4", "slide Mixer_pr_1/Pan 1",
                 "click Mixer_ta_1/Solo", "slide Mixer_ta_1/Volume 0.9", "slide Mixer_ta_1/Pan 0.75", "slide Mixer_master/Volume 0.6",
-                "click MixerBlock/PlaySong", Status, "click MixerBlock/Stop", Status);
+                "click MixerBlock/PlaySong", Status, "click MixerBlock/Stop", Status, "click NewProjectTop", "click MixerBlock/PlaySong", Status);
 
             string strips = Between(output, "show MixerBlock", "click Mixer_cr_2");
             Assert.Equal(new[] { "cr_1", "cr_2", "cr_3", "cr_4", "cr_5", "pr_1", "ta_1", "master" }, Regex.Matches(strips, "Mixer_(\\w+)/Name").Select(m => m.Groups[1].Value));
@@ -133,6 +134,7 @@ namespace DAWCito.Tests
             Assert.Contains("{\"id\":2001,\"gain\":0.9,\"pan\":0.5,\"mute\":false,\"solo\":true}", playing);
             Assert.Contains("\"playing\":false,", After(output, "click MixerBlock/Stop"));
             Assert.Contains("\"scheduledNotesCount\":0,", After(output, "click MixerBlock/Stop"));
+            Assert.Contains("{\"id\":1004,\"gain\":1,\"pan\":0,\"mute\":false,\"solo\":false}", After(output, "click NewProjectTop"));
         }
 
         [Fact]

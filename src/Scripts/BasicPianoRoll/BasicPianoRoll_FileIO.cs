@@ -222,6 +222,9 @@ namespace DAWCito.Diagnostics
                 return;
 
             scheduledNoteCount = 0;
+            foreach (int clipId in nativeAudioClipIds)
+                audioManager.RemoveAudioClip(clipId);
+            nativeAudioClipIds.Clear();
             ApplyMixerChannelsToNative();
 
             if (scope == DawPlaybackScope.Full || scope == DawPlaybackScope.ChannelRack)
@@ -414,7 +417,10 @@ namespace DAWCito.Diagnostics
             long length = clip.audioLengthSamples > 0L ? Math.Max(1L, clip.audioLengthSamples - offset) : 0L;
             audioManager.RemoveAudioClip(clip.clipId);
             if (audioManager.AddAudioClip(clip.clipId, nativeTrackId, clip.audioFilePath, startSample, offset, length))
+            {
+                nativeAudioClipIds.Add(clip.clipId);
                 scheduledNoteCount++;
+            }
         }
 
         private bool PrepareExclusiveInstrumentChange()

@@ -55,6 +55,8 @@ namespace DAWCito.Diagnostics
         private readonly List<ChannelRackChannelData> channelRackChannels = new List<ChannelRackChannelData>();
         private readonly List<TrackAreaLayerData> trackAreaLayers = new List<TrackAreaLayerData>();
         private readonly List<Vst3Entry> scannedVst3 = new List<Vst3Entry>();
+        private readonly HashSet<int> nativeAudioClipIds = new HashSet<int>();
+        private HashSet<int> nativeMixerChannelIds = new HashSet<int>();
         private readonly HashSet<string> expandedVst3BrowserCategories = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly object vst3BrowserScanLock = new object();
         private readonly List<Vst3Entry> pendingVst3BrowserResults = new List<Vst3Entry>();
@@ -200,13 +202,26 @@ namespace DAWCito.Diagnostics
                 return;
             }
 
+            HashSet<int> sent = new HashSet<int>();
             foreach (MixerChannelViewData view in BuildMixerChannelViews())
             {
                 if (view.target != null)
                 {
                     audioManager.SetMixerChannel(view.nativeTrackId, view.volume, view.pan, view.mute, view.solo);
+                    sent.Add(view.nativeTrackId);
                 }
             }
+
+            // A channel that is gone (deleted, or left by New/Open Project) keeps no mute or solo in the engine.
+            foreach (int gone in nativeMixerChannelIds)
+            {
+                if (!sent.Contains(gone))
+                {
+                    audioManager.SetMixerChannel(gone, 1f, 0f, false, false);
+                }
+            }
+
+            nativeMixerChannelIds = sent;
         }
 
         /// <summary>Note off for every pitch and channel the MIDI layers use.</summary>
