@@ -123,10 +123,10 @@ static char *dupstr(const char *s) {
 
 /* ---------- state ---------- */
 
-typedef struct { bool ok; int format, channels, bits, blockAlign; uint32_t rate; int64_t dataOffset, frames; } WavInfo;
+typedef struct { bool ok; int format, channels, bits, blockAlign; int64_t dataOffset, frames; } WavInfo;
 typedef struct { int32_t track, channel, note; float velocity; } LiveNote;
 typedef struct { int32_t track, channel, note; float velocity; int64_t start, duration; } SchedNote;
-typedef struct { int32_t id; char *path; int32_t root; WavInfo wav; } Sampler;          /* path NULL: empty */
+typedef struct { int32_t id; char *path; int32_t root; } Sampler;          /* path NULL: empty */
 typedef struct { int32_t track; char *path; int32_t root; char format[4]; } TrackInstrument;
 typedef struct { int32_t track; float attack, decay, sustain, release; } Envelope;
 typedef struct { int32_t id, track; char *path; int64_t start, sourceStart, length; float gain; WavInfo wav; } Clip;
@@ -152,7 +152,6 @@ static struct {
     LIST(Clip) clips;
     LIST(Plugin) plugins;
     LIST(Channel) channels;
-    bool scanned;
     char *scanPath;
     LIST(ScanEntry) scan;
 } E;
@@ -230,13 +229,13 @@ static void reset_state(void) {
     E.scanPath = dupstr("");
 }
 
-static void ensure_state(void) { if (!E.driver) reset_state(); }
+/* The engine's state exists from load; InitAudioEngine and ShutdownAudioEngine reset it. */
+__attribute__((constructor)) static void init_state(void) { reset_state(); }
 
 /* ---------- lookups ---------- */
 
-static Channel *channel_get(int32_t id, bool create) {
+static Channel *channel_get(int32_t id) {
     for (size_t i = 0; i < E.channels.n; i++) if (E.channels.v[i].id == id) return &E.channels.v[i];
-    if (!create) return NULL;
     Channel c = { id, 1.0f, 0.0f, false, false };
     PUSH(E.channels, c);
     return &E.channels.v[E.channels.n - 1];
@@ -316,7 +315,6 @@ static bool wav_probe(const char *path, WavInfo *w) {
             if (fread(h, 1, want, f) != want) break;
             w->format = (int)le16(h);
             w->channels = (int)le16(h + 2);
-            w->rate = le32(h + 4);
             w->blockAlign = (int)le16(h + 12);
             w->bits = (int)le16(h + 14);
             if (w->format == 0xFFFE && want >= 26) w->format = (int)le16(h + 24);
@@ -382,7 +380,6 @@ static void wav_peak(const char *path, const WavInfo *w, int64_t frame, int64_t 
 
 EXPORT bool InitAudioEngine(void) {
     BEGIN();
-    ensure_state();
     if (!E.initialized) { reset_state(); E.initialized = true; }
     UNLOCK();
     return true;
@@ -450,12 +447,11 @@ EXPORT bool SetBufferSize(int32_t bufferSize) {
     return ok;
 }
 
-EXPORT double GetCurrentSampleRate(void) { LOCK(); ensure_state(); double v = E.sampleRate; UNLOCK(); return v; }
-EXPORT int32_t GetCurrentBufferSize(void) { LOCK(); ensure_state(); int32_t v = E.bufferSize; UNLOCK(); return v; }
+EXPORT double GetCurrentSampleRate(void) { LOCK(); double v = E.sampleRate; UNLOCK(); return v; }
+EXPORT int32_t GetCurrentBufferSize(void) { LOCK(); int32_t v = E.bufferSize; UNLOCK(); return v; }
 
 EXPORT double GetCurrentLatencyMs(void) {
     LOCK();
-    ensure_state();
     double v = E.bufferSize * 1000.0 / E.sampleRate;
     UNLOCK();
     return v;
@@ -464,12 +460,12 @@ EXPORT double GetCurrentLatencyMs(void) {
 static Str r_driver, r_device, r_meters, r_status, r_plugins, r_error;
 
 EXPORT const char *GetCurrentDriverType(void) {
-    LOCK(); ensure_state(); s_reset(&r_driver); s_add(&r_driver, E.driver); UNLOCK();
+    LOCK(); s_reset(&r_driver); s_add(&r_driver, E.driver); UNLOCK();
     return r_driver.p;
 }
 
 EXPORT const char *GetCurrentOutputDeviceName(void) {
-    LOCK(); ensure_state(); s_reset(&r_device); s_add(&r_device, E.device); UNLOCK();
+    LOCK(); s_reset(&r_device); s_add(&r_device, E.device); UNLOCK();
     return r_device.p;
 }
 
@@ -501,7 +497,7 @@ EXPORT void SetBpm(double bpm) {
     UNLOCK();
 }
 
-EXPORT double GetBpm(void) { LOCK(); ensure_state(); double v = E.bpm; UNLOCK(); return v; }
+EXPORT double GetBpm(void) { LOCK(); double v = E.bpm; UNLOCK(); return v; }
 
 EXPORT void SetTimelinePositionSamples(int64_t samplePosition) {
     BEGIN();
@@ -512,7 +508,7 @@ EXPORT void SetTimelinePositionSamples(int64_t samplePosition) {
     UNLOCK();
 }
 
-EXPORT int64_t GetTimelinePositionSamples(void) { LOCK(); ensure_state(); int64_t v = position_now(); UNLOCK(); return v; }
+EXPORT int64_t GetTimelinePositionSamples(void) { LOCK(); int64_t v = position_now(); UNLOCK(); return v; }
 EXPORT bool IsTransportPlaying(void) { LOCK(); bool v = E.playing; UNLOCK(); return v; }
 
 /* ---------- MIDI ---------- */
@@ -591,8 +587,8 @@ EXPORT bool CreateSamplerInstrument(int32_t instrumentId) {
     if (ok && instrumentId < 0) ok = fail("CreateSamplerInstrument: id %d is negative", (int)instrumentId);
     if (ok) {
         Sampler *s = sampler_get(instrumentId);
-        if (s) { free(s->path); s->path = NULL; s->root = 60; memset(&s->wav, 0, sizeof s->wav); }
-        else { Sampler n = { instrumentId, NULL, 60, { 0 } }; PUSH(E.samplers, n); }
+        if (s) { free(s->path); s->path = NULL; s->root = 60; }
+        else { Sampler n = { instrumentId, NULL, 60 }; PUSH(E.samplers, n); }
     }
     UNLOCK();
     return ok;
@@ -611,8 +607,7 @@ EXPORT bool LoadSampleToInstrument(int32_t instrumentId, const char *path, int32
         free(s->path);
         s->path = dupstr(path);
         s->root = rootNote;
-        s->wav = w;
-        channel_get(instrumentId, true);
+        channel_get(instrumentId);
     }
     UNLOCK();
     return ok;
@@ -644,7 +639,7 @@ EXPORT bool LoadInstrumentToTrack(int32_t trackId, const char *path, int32_t roo
         t->path = dupstr(path);
         t->root = rootNote;
         strcpy(t->format, format);
-        channel_get(trackId, true);
+        channel_get(trackId);
     }
     UNLOCK();
     return ok;
@@ -657,10 +652,10 @@ EXPORT bool ClearTrackInstrument(int32_t trackId) {
     BEGIN();
     bool ok = need_init("ClearTrackInstrument");
     if (ok) {
-        for (size_t i = 0; i < E.trackInstruments.n; i++)
-            if (E.trackInstruments.v[i].track == trackId) { free(E.trackInstruments.v[i].path); REMOVE_AT(E.trackInstruments, i); break; }
-        for (size_t i = 0; i < E.samplers.n; i++)
-            if (E.samplers.v[i].id == trackId) { free(E.samplers.v[i].path); REMOVE_AT(E.samplers, i); break; }
+        TrackInstrument *t = track_instrument_get(trackId);
+        if (t) { free(t->path); REMOVE_AT(E.trackInstruments, (size_t)(t - E.trackInstruments.v)); }
+        Sampler *sm = sampler_get(trackId);
+        if (sm) { free(sm->path); REMOVE_AT(E.samplers, (size_t)(sm - E.samplers.v)); }
     }
     UNLOCK();
     return ok;
@@ -697,20 +692,20 @@ static float clamp_pan(float p) { return p < -1.0f ? -1.0f : (p > 1.0f ? 1.0f : 
 
 EXPORT void SetTrackVolume(int32_t trackId, float volume) {
     BEGIN();
-    if (check_level("SetTrackVolume", volume)) channel_get(trackId, true)->gain = volume < 0 ? 0 : volume;
+    if (check_level("SetTrackVolume", volume)) channel_get(trackId)->gain = volume < 0 ? 0 : volume;
     UNLOCK();
 }
 
 EXPORT void SetTrackPan(int32_t trackId, float pan) {
     BEGIN();
-    if (check_level("SetTrackPan", pan)) channel_get(trackId, true)->pan = clamp_pan(pan);
+    if (check_level("SetTrackPan", pan)) channel_get(trackId)->pan = clamp_pan(pan);
     UNLOCK();
 }
 
 EXPORT void SetMixerChannel(int32_t channelId, float gain, float pan, bool mute, bool solo) {
     BEGIN();
     if (check_level("SetMixerChannel", gain) && check_level("SetMixerChannel", pan)) {
-        Channel *c = channel_get(channelId, true);
+        Channel *c = channel_get(channelId);
         c->gain = gain < 0 ? 0 : gain;
         c->pan = clamp_pan(pan);
         c->mute = mute;
@@ -758,7 +753,7 @@ EXPORT bool AddAudioClip(int32_t clipId, int32_t trackId, const char *filePath, 
         Clip *old = clip_get(clipId);
         if (old) { free(old->path); *old = c; }
         else PUSH(E.clips, c);
-        channel_get(trackId, true);
+        channel_get(trackId);
     }
     UNLOCK();
     return ok;
@@ -838,7 +833,6 @@ EXPORT bool ScanVST3Path(const char *path) {
         E.scanPath = dupstr(path);
         scan_dir(path, 0);
         if (E.scan.n > 1) qsort(E.scan.v, E.scan.n, sizeof *E.scan.v, scan_cmp);
-        E.scanned = true;
     }
     UNLOCK();
     return ok;
@@ -846,7 +840,6 @@ EXPORT bool ScanVST3Path(const char *path) {
 
 EXPORT const char *GetVST3PluginsJson(void) {
     LOCK();
-    ensure_state();
     s_reset(&r_plugins);
     s_add(&r_plugins, "{\"scanPath\":");
     s_jstr(&r_plugins, E.scanPath);
@@ -874,7 +867,7 @@ EXPORT bool LoadVST3(int32_t pluginId, const char *path, int32_t trackId) {
         Plugin *old = plugin_get(pluginId);
         if (old) { free(old->path); free(old->name); *old = p; }
         else PUSH(E.plugins, p);
-        channel_get(trackId, true);
+        channel_get(trackId);
     }
     UNLOCK();
     return ok;
@@ -947,7 +940,6 @@ static void source_levels(int32_t track, int64_t pos, double *left, double *righ
 
 EXPORT const char *GetMixerMetersJson(void) {
     LOCK();
-    ensure_state();
     bool live = E.initialized && E.audioRunning, anySolo = false;
     int64_t pos = position_now();
     double masterL = 0.0, masterR = 0.0;
@@ -997,7 +989,6 @@ static void status_notes(Str *s, const char *key, bool scheduled) {
 
 EXPORT const char *GetEngineStatusJson(void) {
     LOCK();
-    ensure_state();
     Str *s = &r_status;
     s_reset(s);
     s_fmt(s, "{\"initialized\":%s,\"audioRunning\":%s,\"playing\":%s,\"positionSamples\":%" PRId64
@@ -1056,7 +1047,7 @@ EXPORT const char *GetEngineStatusJson(void) {
         s_fmt(s, "%s{\"id\":%d,\"gain\":%s,\"pan\":%s,\"mute\":%s,\"solo\":%s}", i ? "," : "",
               (int)c->id, N(c->gain), N(c->pan), s_bool(c->mute), s_bool(c->solo));
     }
-    s_fmt(s, "],\"lastScan\":{\"done\":%s,\"path\":", s_bool(E.scanned));
+    s_fmt(s, "],\"lastScan\":{\"done\":%s,\"path\":", s_bool(E.scanPath[0] != '\0'));
     s_jstr(s, E.scanPath);
     s_fmt(s, ",\"count\":%zu},\"lastError\":", E.scan.n);
     s_jstr(s, g_error);
