@@ -131,9 +131,9 @@ namespace DAWCito.Player
             line = line.Trim();
             if (line.Length == 0 || line.StartsWith("#")) return;
             Console.WriteLine("> " + line);
-            List<string> words = Split(line);
             try
             {
+                List<string> words = Split(line);
                 Dispatch(words[0].ToLowerInvariant(), words);
             }
             catch (PlayerException e)

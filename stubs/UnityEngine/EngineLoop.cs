@@ -14,7 +14,7 @@ namespace UnityEngine
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly List<Tuple<MonoBehaviour, string, float>> invokes = new List<Tuple<MonoBehaviour, string, float>>();
-        private static readonly Queue<Object> pendingDestroy = new Queue<Object>();
+        private static readonly Queue<GameObject> pendingDestroy = new Queue<GameObject>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         private static string pendingScene;
 
@@ -41,7 +41,7 @@ namespace UnityEngine
                 if (CallMessage(behaviour, "Start") is IEnumerator routine) StartCoroutine(behaviour, routine, null);
             }
 
-            if (input != null) Guard(input);
+            input?.Invoke();
 
             foreach (MonoBehaviour behaviour in behaviours.ToArray())
             {
@@ -51,7 +51,6 @@ namespace UnityEngine
             foreach (Coroutine coroutine in coroutines.ToArray())
             {
                 if (coroutine.steppedFrame == FrameCount) continue;
-                if (coroutine.waitingOn is Coroutine other && !other.done) continue;
                 Step(coroutine);
             }
             coroutines.RemoveAll(c => c.done);
@@ -94,9 +93,11 @@ namespace UnityEngine
             gameObjects.Add(go);
         }
 
+        /// <summary>A behaviour gets a frame's Start and Update only when it has one of them.</summary>
         internal static void Register(MonoBehaviour behaviour)
         {
-            behaviours.Add(behaviour);
+            Type type = behaviour.GetType();
+            if (FindMessage(type, "Start") != null || FindMessage(type, "Update") != null) behaviours.Add(behaviour);
         }
 
         /// <summary>Sends Awake and OnEnable (or OnDisable) to a component after its object or itself changed state.</summary>
@@ -129,10 +130,10 @@ namespace UnityEngine
             foreach (Transform child in go.transform.children.ToArray()) RefreshActive(child.gameObject);
         }
 
-        internal static void MarkForDestroy(Object obj)
+        internal static void MarkForDestroy(GameObject go)
         {
-            if (obj is GameObject go) go.pendingDestroy = true;
-            pendingDestroy.Enqueue(obj);
+            go.pendingDestroy = true;
+            pendingDestroy.Enqueue(go);
         }
 
         private static void DestroyPending()
@@ -140,10 +141,8 @@ namespace UnityEngine
             if (pendingDestroy.Count == 0) return;
             while (pendingDestroy.Count > 0)
             {
-                Object obj = pendingDestroy.Dequeue();
-                if (obj.destroyed) continue;
-                if (obj is GameObject go) DestroyGameObject(go);
-                else if (obj is Component component) DestroyComponent(component);
+                GameObject go = pendingDestroy.Dequeue();
+                if (!go.destroyed) DestroyGameObject(go);
             }
             gameObjects.RemoveAll(go => go.destroyed);
             behaviours.RemoveAll(behaviour => behaviour.destroyed);
@@ -180,16 +179,7 @@ namespace UnityEngine
         /// <summary>Calls a parameterless method by name, whatever its access, as Unity sends its messages.</summary>
         internal static object CallMessage(MonoBehaviour target, string methodName)
         {
-            (Type, string) key = (target.GetType(), methodName);
-            if (!messages.TryGetValue(key, out MethodInfo method))
-            {
-                for (Type type = target.GetType(); type != null && method == null; type = type.BaseType)
-                {
-                    method = type.GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                }
-                messages[key] = method;
-            }
-
+            MethodInfo method = FindMessage(target.GetType(), methodName);
             if (method == null) return null;
             try
             {
@@ -200,6 +190,20 @@ namespace UnityEngine
                 LogException(e.InnerException ?? e);
                 return null;
             }
+        }
+
+        private static MethodInfo FindMessage(Type targetType, string methodName)
+        {
+            (Type, string) key = (targetType, methodName);
+            if (!messages.TryGetValue(key, out MethodInfo method))
+            {
+                for (Type type = targetType; type != null && method == null; type = type.BaseType)
+                {
+                    method = type.GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                }
+                messages[key] = method;
+            }
+            return method;
         }
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine, string methodName)
@@ -220,7 +224,6 @@ namespace UnityEngine
         private static void Step(Coroutine coroutine)
         {
             coroutine.steppedFrame = FrameCount;
-            coroutine.waitingOn = null;
             while (!coroutine.done && coroutine.stack.Count > 0)
             {
                 IEnumerator top = coroutine.stack.Peek();
@@ -248,7 +251,6 @@ namespace UnityEngine
                     coroutine.stack.Push(nested);
                     continue;
                 }
-                coroutine.waitingOn = yielded;
                 return;
             }
             coroutine.done = true;
@@ -262,18 +264,6 @@ namespace UnityEngine
         internal static void CancelInvokes(MonoBehaviour owner, string methodName)
         {
             invokes.RemoveAll(call => call.Item1 == (object)owner && call.Item2 == methodName);
-        }
-
-        private static void Guard(Action action)
-        {
-            try
-            {
-                action();
-            }
-            catch (Exception e)
-            {
-                LogException(e);
-            }
         }
 
         public static void LogException(Exception e)

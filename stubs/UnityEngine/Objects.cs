@@ -18,7 +18,7 @@ namespace UnityEngine
             set { objectName = value ?? string.Empty; }
         }
 
-        public static void Destroy(Object obj)
+        public static void Destroy(GameObject obj)
         {
             if (!IsNull(obj)) EngineLoop.MarkForDestroy(obj);
         }
@@ -33,10 +33,9 @@ namespace UnityEngine
             foreach (GameObject go in EngineLoop.LiveGameObjects())
             {
                 if (!go.activeInHierarchy) continue;
-                if (go is T found) return found;
                 foreach (Component component in go.components)
                 {
-                    if (!component.destroyed && component is T match) return match;
+                    if (component is T match) return match;
                 }
             }
             return null;
@@ -90,10 +89,6 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public Transform transform { get; }
 
-        public GameObject(string name) : this(name, Type.EmptyTypes)
-        {
-        }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -107,8 +102,6 @@ namespace UnityEngine
                 if (type != typeof(Transform) && type != typeof(RectTransform)) AddComponent(type);
             }
         }
-
-        public bool activeSelf => activeSelfFlag;
 
         public bool activeInHierarchy
         {
@@ -146,7 +139,7 @@ namespace UnityEngine
         {
             foreach (Component component in components)
             {
-                if (!component.destroyed && component is T match) return match;
+                if (component is T match) return match;
             }
             return default(T);
         }
@@ -159,8 +152,8 @@ namespace UnityEngine
 
         public override string name
         {
-            get { return gameObject != null ? gameObject.name : base.name; }
-            set { if (gameObject != null) gameObject.name = value; else base.name = value; }
+            get { return gameObject.name; }
+            set { gameObject.name = value; }
         }
 
         public T GetComponent<T>()
@@ -185,7 +178,7 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => enabledState && !destroyed;
+        public bool isActiveAndEnabled => enabledState;
     }
 
     public class MonoBehaviour : Behaviour
@@ -356,19 +349,8 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction
-    {
-    }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() { return keepWaiting; }
-        public void Reset() { }
-    }
-
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
+    /// <summary>Waits, as a nested routine of the coroutine that yields it, until the time has passed.</summary>
+    public sealed class WaitForSecondsRealtime : IEnumerator
     {
         private readonly float until;
 
@@ -377,15 +359,16 @@ namespace UnityEngine
             until = Time.realtimeSinceStartup + time;
         }
 
-        public override bool keepWaiting => Time.realtimeSinceStartup < until;
+        public object Current => null;
+        public bool MoveNext() { return Time.realtimeSinceStartup < until; }
+        public void Reset() { }
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal MonoBehaviour owner;
         internal string methodName;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        internal object waitingOn;
         internal int steppedFrame = -1;
         internal bool done;
     }

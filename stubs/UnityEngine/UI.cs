@@ -1,6 +1,6 @@
 // Stand-in of the Unity engine (not Unity): UnityEvents, the event system's pointer events and the UI components.
 // They keep their state and raise their events; nothing is drawn. PointerDispatch.Send hands a pointer event up the
-// hierarchy to the first component that handles it, as Unity's ExecuteEvents.ExecuteHierarchy does.
+// hierarchy to the first object that handles it, as Unity's ExecuteEvents.ExecuteHierarchy does.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -12,11 +12,7 @@ namespace UnityEngine.Events
 
     public delegate void UnityAction<T0>(T0 arg0);
 
-    public abstract class UnityEventBase
-    {
-    }
-
-    public class UnityEvent : UnityEventBase
+    public class UnityEvent
     {
         private readonly List<UnityAction> calls = new List<UnityAction>();
 
@@ -28,7 +24,7 @@ namespace UnityEngine.Events
         }
     }
 
-    public class UnityEvent<T0> : UnityEventBase
+    public class UnityEvent<T0>
     {
         private readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
 
@@ -45,8 +41,7 @@ namespace UnityEngine.EventSystems
 {
     public enum EventTriggerType
     {
-        PointerEnter, PointerExit, PointerDown, PointerUp, PointerClick, Drag, Drop, Scroll,
-        UpdateSelected, Select, Deselect, Move, InitializePotentialDrag, BeginDrag, EndDrag, Submit, Cancel
+        PointerEnter, PointerExit, PointerDown, PointerUp, PointerClick, Drag, BeginDrag, EndDrag
     }
 
     public class UIBehaviour : MonoBehaviour
@@ -65,8 +60,7 @@ namespace UnityEngine.EventSystems
         public enum InputButton
         {
             Left,
-            Right,
-            Middle
+            Right
         }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem)
@@ -82,11 +76,7 @@ namespace UnityEngine.EventSystems
     {
     }
 
-    public abstract class BaseInputModule : UIBehaviour
-    {
-    }
-
-    public class StandaloneInputModule : BaseInputModule
+    public class StandaloneInputModule : UIBehaviour
     {
     }
 
@@ -99,14 +89,10 @@ namespace UnityEngine.EventSystems
 
     public class EventTrigger : MonoBehaviour, IPointerEventReceiver
     {
-        public class TriggerEvent : UnityEvent<BaseEventData>
-        {
-        }
-
         public class Entry
         {
             public EventTriggerType eventID = EventTriggerType.PointerClick;
-            public TriggerEvent callback = new TriggerEvent();
+            public UnityEvent<BaseEventData> callback = new UnityEvent<BaseEventData>();
         }
 
         public List<Entry> triggers { get; set; } = new List<Entry>();
@@ -157,20 +143,16 @@ namespace UnityEngine.UI
         public bool raycastTarget { get; set; } = true;
     }
 
-    public class MaskableGraphic : Graphic
+    public class Image : Graphic
     {
     }
 
-    public class Image : MaskableGraphic
-    {
-    }
-
-    public class RawImage : MaskableGraphic
+    public class RawImage : Graphic
     {
         public Texture texture { get; set; }
     }
 
-    public class Text : MaskableGraphic
+    public class Text : Graphic
     {
         public string text { get; set; } = string.Empty;
         public Font font { get; set; }
@@ -194,8 +176,7 @@ namespace UnityEngine.UI
         public enum ScaleMode
         {
             ConstantPixelSize,
-            ScaleWithScreenSize,
-            ConstantPhysicalSize
+            ScaleWithScreenSize
         }
 
         public ScaleMode uiScaleMode { get; set; }
@@ -207,10 +188,7 @@ namespace UnityEngine.UI
         public enum AspectMode
         {
             None,
-            WidthControlsHeight,
-            HeightControlsWidth,
-            FitInParent,
-            EnvelopeParent
+            FitInParent
         }
 
         public AspectMode aspectMode { get; set; }
@@ -246,11 +224,7 @@ namespace UnityEngine.UI
 
     public class Button : Selectable
     {
-        public class ButtonClickedEvent : UnityEvent
-        {
-        }
-
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        public UnityEvent onClick { get; set; } = new UnityEvent();
 
         internal override bool Handles(EventTriggerType type) { return type == EventTriggerType.PointerClick; }
 
@@ -262,14 +236,10 @@ namespace UnityEngine.UI
 
     public class Toggle : Selectable
     {
-        public class ToggleEvent : UnityEvent<bool>
-        {
-        }
-
         private bool on = true;
 
         public Graphic graphic { get; set; }
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+        public UnityEvent<bool> onValueChanged { get; set; } = new UnityEvent<bool>();
 
         public bool isOn
         {
@@ -277,15 +247,10 @@ namespace UnityEngine.UI
             set
             {
                 if (on == value) return;
-                SetIsOnWithoutNotify(value);
+                on = value;
+                if (graphic != null) graphic.enabled = on;
                 onValueChanged.Invoke(on);
             }
-        }
-
-        public void SetIsOnWithoutNotify(bool value)
-        {
-            on = value;
-            if (graphic != null) graphic.enabled = on;
         }
 
         internal override bool Handles(EventTriggerType type) { return type == EventTriggerType.PointerClick; }
@@ -298,17 +263,13 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public class SliderEvent : UnityEvent<float>
-        {
-        }
-
         private float current;
 
         public float minValue { get; set; }
         public float maxValue { get; set; } = 1f;
         public RectTransform fillRect { get; set; }
         public RectTransform handleRect { get; set; }
-        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
+        public UnityEvent<float> onValueChanged { get; set; } = new UnityEvent<float>();
 
         public float value
         {
@@ -344,16 +305,12 @@ namespace UnityEngine.UI
             TopToBottom
         }
 
-        public class ScrollEvent : UnityEvent<float>
-        {
-        }
-
         private float current;
 
         public Direction direction { get; set; }
         public RectTransform handleRect { get; set; }
         public float size { get; set; } = 0.2f;
-        public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
+        public UnityEvent<float> onValueChanged { get; set; } = new UnityEvent<float>();
 
         public float value
         {
@@ -382,14 +339,10 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable
     {
-        public class SubmitEvent : UnityEvent<string>
-        {
-        }
-
         private string current = string.Empty;
 
         public Text textComponent { get; set; }
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+        public UnityEvent<string> onEndEdit { get; set; } = new UnityEvent<string>();
         public bool isFocused { get; private set; }
 
         public string text
