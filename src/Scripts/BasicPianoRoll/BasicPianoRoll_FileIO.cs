@@ -415,7 +415,6 @@ namespace DAWCito.Diagnostics
             long startSample = BeatToSample(clip.startBeat);
             long offset = clip.audioSourceSampleRate > 0 ? (long)Math.Round(Mathf.Max(0f, clip.sourceOffsetSeconds) * clip.audioSourceSampleRate) : 0L;
             long length = clip.audioLengthSamples > 0L ? Math.Max(1L, clip.audioLengthSamples - offset) : 0L;
-            audioManager.RemoveAudioClip(clip.clipId);
             if (audioManager.AddAudioClip(clip.clipId, nativeTrackId, clip.audioFilePath, startSample, offset, length))
             {
                 nativeAudioClipIds.Add(clip.clipId);
