@@ -32,11 +32,6 @@ namespace DAWCito.Tests
             }
         }
 
-        private static int Count(string text, string part)
-        {
-            return Regex.Matches(text, Regex.Escape(part)).Count;
-        }
-
         private static string From(string output, string command, string to = null)
         {
             string rest = output.Substring(output.LastIndexOf("> " + command, StringComparison.Ordinal));
@@ -52,7 +47,7 @@ namespace DAWCito.Tests
             InOrder(output, tools.Select(tool => "Tool: " + tool + ".").ToArray());
             InOrder(output, "Tool: Zoom |", "Velocity editor hidden.", "Tool: Velocity.", "Velocity editor enabled.", "> pointer down Velocity_1\n> key 1", "Tool: Select |", "Tool: Pencil |",
                 "Visible log disabled.", "> show VisibleLogPanel\n> click ToggleLog", "Visible log enabled.", "VisibleLogPanel/LogText: LOG / Engine");
-            Assert.Equal(1, Count(output, "Velocity editor hidden."));
+            Assert.Equal(1, PlayerRun.Count(output, "Velocity editor hidden."));
         }
 
         [Fact]
@@ -64,7 +59,7 @@ namespace DAWCito.Tests
             InOrder(output, "Note created: C6 beat 4", "active C6\n    beat 4 len 0.25 vel 100", "Note created: C#6 beat 6", "Paint created a repeated note.",
                 "Playhead beat 5", "Selection: none", "Playhead beat 2", "Playhead beat 8.25", "Zoom in.", "horizontalZoom = 1.2", "Zoom out.", "horizontalZoom = 1\n",
                 Grid + "354 346\n[DAWCITO BASICPIANOROLL] [MIDI Layers] Layer disabled: Layer 1");
-            Assert.Equal(2, Count(output, "/Label: C#6"));
+            Assert.Equal(2, PlayerRun.Count(output, "/Label: C#6"));
         }
 
         [Fact]
@@ -97,7 +92,7 @@ namespace DAWCito.Tests
                 "Delete: removed 1 note(s).", "Undo.", "Undo.", "Redo.", "Select All: 10 note(s).", "Invert Selection: 0 note(s).", "Copy: 1 note(s).", "Delete: removed 1 note(s).", "Cut.",
                 "Select All: 9 note(s).", "Copy: 9 note(s).", "Undo.", "Undo.", "Undo.", "Redo.", "Playhead beat 2", "Paste: 9 note(s).", "Duplicate: 9 note(s).",
                 "Delete: removed 9 note(s).", "Copy: 0 note(s).");
-            Assert.Equal(18, Count(From(output, "show NoteLayer"), "/Label: "));
+            Assert.Equal(18, PlayerRun.Count(From(output, "show NoteLayer"), "/Label: "));
         }
 
         [Fact]
@@ -118,7 +113,7 @@ namespace DAWCito.Tests
                 "horizontalZoom = 1\n", "Microtiming enabled.", "Note created: C4 beat 1.163", "New layer created: Layer 2", "GhostNote_1_2/Label: 1:E4", "Ghost Notes disabled.",
                 "> show NoteLayer\n> quit");
             // 7 of the clip + the two halves, Duplicate's copy and what Flam (1), Repeat (3), Echo (4) and Ratchet (2) made of it
-            Assert.Equal(7 + 2 + 1 + 1 + 3 + 4 + 2, Count(From(output, "click Randomize", "click Snap"), "/Label: "));
+            Assert.Equal(7 + 2 + 1 + 1 + 3 + 4 + 2, PlayerRun.Count(From(output, "click Randomize", "click Snap"), "/Label: "));
         }
 
         [Fact]
@@ -127,7 +122,7 @@ namespace DAWCito.Tests
             string output = Run("slide GridVerticalScroll 0.55; click ToolSelect; pointer down Note_1_1; pointer down Note_1_2 shift; slide VelocitySlider 1; slide ProbabilitySlider 0.25;" +
                 "slide PanSlider 0; slide VolumeSlider 0.5; slide PitchBendSlider 1; slide FineTuneSlider 0.25; slide ModulationSlider 0.75; slide ExpressionSlider 0.4; slide ReleaseSlider 0.9;" +
                 "pointer down Note_1_1; show EditPanel");
-            Assert.Equal(9, Count(output, " edited for 2 note(s)."));
+            Assert.Equal(9, PlayerRun.Count(output, " edited for 2 note(s)."));
             InOrder(output, "Velocity 127 | Probability 25% | Pan -1 | Volume 0.5\n    Pitch Bend 1 | Fine Tune -0.5 | Mod 0.75 | Expr 0.4 | Release 0.9");
         }
 
@@ -137,7 +132,7 @@ namespace DAWCito.Tests
             string output = Run("slide GridVerticalScroll 1; show Keyboard; slide GridHorizontalScroll 0.5; get BasicPianoRollController BasicPianoRollController viewStartBeat;" +
                 "show GridBack/BeatLabel_8; slide ScreenHorizontalScroll 1; slide ScreenVerticalScroll 0.5; get ScrollableContent RectTransform anchoredPosition");
             string keys = From(output, "show Keyboard", "slide GridHorizontalScroll");
-            Assert.Equal(37, Count(keys, "/KeyLabel_"));
+            Assert.Equal(37, PlayerRun.Count(keys, "/KeyLabel_"));
             InOrder(keys, "KeyLabel_60: C4", "KeyLabel_24: C1");
             InOrder(output, "viewStartBeat = 7.93", "BeatLabel_8: 8", "anchoredPosition = {\"x\":-500.0,\"y\":770.0}");
         }
@@ -186,7 +181,7 @@ namespace DAWCito.Tests
             InOrder(output, new[] { "Glue: select at least two notes" }.Concat("Split Chord Flam Repeat Echo Ratchet Release".Split(' ').Select(name => name + ": select a note first.")).ToArray());
             InOrder(output, "BPM edit ignored: enter a numeric value between 20 and 300.", "BPM edit ignored", "GlobalBpmInput/Text: 120",
                 "MIDI import failed; restored previous BPM: 120 BPM.", "MIDI import FAIL: MIDI header MThd missing.", "Fallback MIDI creado en Layer 1.");
-            Assert.Equal(8, Count(From(output, "show NoteLayer"), "/NoteLayer/Note_1_"));
+            Assert.Equal(8, PlayerRun.Count(From(output, "show NoteLayer"), "/NoteLayer/Note_1_"));
             Assert.Contains("Note_1_9/Label: C4", output);
         }
 

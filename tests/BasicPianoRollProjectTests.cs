@@ -44,8 +44,9 @@ namespace DAWCito.Tests
                 Directory.SetCurrentDirectory(working);
             }
 
+            string play = Between(output, "click PlayTrackArea", "click StopTrackArea");
             Assert.Contains("\"id\":6404,\"track\":2001,\"name\":\"Lead\"", output);
-            Assert.DoesNotContain("{\"track\":2001,\"path\"", Between(output, "click PlayTrackArea", "click StopTrackArea"));
+            Assert.DoesNotContain("{\"track\":2001,\"path\"", play);
             Assert.Contains("> get Clip_1 RectTransform sizeDelta\nRectTransform.sizeDelta = {\"x\":172.0,", output);
             Assert.Matches("WaveL_0 RectTransform sizeDelta\nRectTransform.sizeDelta = {\"x\":[0-9.]+,\"y\":6\\.", output);
             Assert.Contains("anchoredPosition = {\"x\":301.0,", output);
@@ -55,10 +56,9 @@ namespace DAWCito.Tests
             Assert.Contains("[Track Area] Clip muted: Layer 1", output);
             Assert.Contains("sizeDelta = {\"x\":215.0,", output);
             Assert.Contains("Track Area Play: scheduled 6 note event(s) from beat 0.", output);
-            string play = Between(output, "click PlayTrackArea", "click StopTrackArea");
             Assert.Contains("{\"track\":2001,\"channel\":0,\"note\":42,\"velocity\":0.755906,\"startSample\":60000,", play);
-            Assert.Equal(4, Count(play, "{\"track\":2001,\"channel\":0,\"note\":42,"));
-            Assert.Equal(4, Count(play, "{\"track\":2001,\"channel\""));
+            Assert.Equal(4, PlayerRun.Count(play, "{\"track\":2001,\"channel\":0,\"note\":42,"));
+            Assert.Equal(4, PlayerRun.Count(play, "{\"track\":2001,\"channel\""));
             Assert.Contains("{\"id\":1,\"track\":2001,\"path\":\"" + wav + "\",\"timelineStartSample\":0,\"sourceStartSample\":0,\"lengthSamples\":48000,", play);
             Assert.Contains("{\"id\":2,\"track\":2001,\"path\":\"" + text + "\",\"timelineStartSample\":84000,", play);
             Assert.Contains("Play Only Selected Layer: scheduled 1 note event(s) from beat 0.", output);
@@ -75,7 +75,7 @@ namespace DAWCito.Tests
             PlayerRun.NewFolder();
             string output = PlayerRun.Scene("basicpianoroll", new string[0], "click TrackAreaBlock/AddRackClip", "click PlayTrackArea", Status);
             Assert.Contains("Track Area Play: scheduled 4 note event(s) from beat 0.", output);
-            Assert.Equal(4, Count(output, "\"track\":2001,\"channel\":0,\"note\":36,"));
+            Assert.Equal(4, PlayerRun.Count(output, "\"track\":2001,\"channel\":0,\"note\":36,"));
             Assert.DoesNotContain("\"note\":36,\"velocity\":0.755906,\"startSample\":96000", output);
         }
 
@@ -127,7 +127,7 @@ namespace DAWCito.Tests
             Assert.Equal(new[] { "cr_1", "cr_2", "cr_3", "cr_4", "cr_5", "pr_1", "ta_1", "master" }, Regex.Matches(strips, "Mixer_(\\w+)/Name").Select(m => m.Groups[1].Value));
             string playing = Between(output, "click MixerBlock/PlaySong", "click MixerBlock/Stop");
             Assert.Contains("\"masterGain\":0.6,", playing);
-            Assert.Equal(12, Count(playing, "{\"track\":1004,"));
+            Assert.Equal(12, PlayerRun.Count(playing, "{\"track\":1004,"));
             Assert.Contains("{\"id\":1002,\"gain\":1,\"pan\":0,\"mute\":true,\"solo\":false}", playing);
             Assert.Contains("{\"id\":1004,\"gain\":0.7,\"pan\":-1,\"mute\":false,\"solo\":true}", playing);
             Assert.Contains("{\"id\":1,\"gain\":0.4,\"pan\":1,\"mute\":true,\"solo\":false}", playing);
@@ -148,8 +148,8 @@ namespace DAWCito.Tests
                 "pointer down ChannelHeader_2", "click TrackAreaBlock/AddRackClip", "pointer down Clip_1 right", "click TrackAreaBlock/LoadAudio", wav,
                 "click OpenAudioLayers", "click LayersTrackAreaWindow/AddLayer", "pointer down StereoEditR", "slide Mixer_cr_1/Volume 0.5",
                 "slide Mixer_pr_2/Pan 0.25", "click Mixer_ta_1/Mute", "click SaveProjectTop", "song", "type GlobalBpmInput 90", "click SaveProjectTop");
-            Assert.Equal(2, Count(output, "Save Project OK: song.dawcito"));
-            Assert.Equal(1, Count(output, "[Save Project] folder:"));
+            Assert.Equal(2, PlayerRun.Count(output, "Save Project OK: song.dawcito"));
+            Assert.Equal(1, PlayerRun.Count(output, "[Save Project] folder:"));
             Assert.Contains("\"bpm\": 140.0", File.ReadAllText(project + ".bak"));
             string saved = File.ReadAllText(project);
             Assert.Contains("\"bpm\": 90.0", saved);
@@ -186,7 +186,7 @@ namespace DAWCito.Tests
             File.WriteAllText(Path.Combine(folder, "notes.txt"), "not a wav");
             string output = PlayerRun.Scene("basicpianoroll", new string[0], "click ExportWavTop", "",
                 "click TrackAreaBlock/LoadAudio", Path.Combine(folder, "notes.txt"), "type GlobalBpmInput 90", "click ExportWavTop", Path.Combine(folder, "song"));
-            Assert.Equal(2, Count(output, "Export WAV structure ready: offline native render is not implemented yet, placeholder WAV written."));
+            Assert.Equal(2, PlayerRun.Count(output, "Export WAV structure ready: offline native render is not implemented yet, placeholder WAV written."));
             AssertSilentWav(Path.Combine(folder, "unity3d", "DefaultCompany", "DAWCito", "DAWCito Render.wav"), 94800);
             AssertSilentWav(Path.Combine(folder, "song.wav"), 128000);
         }
@@ -206,11 +206,6 @@ namespace DAWCito.Tests
         private static string Stable(string json)
         {
             return Regex.Replace(json, "\"(projectId|createdUtc|modifiedUtc)\": \"[^\"]*\"", string.Empty);
-        }
-
-        private static int Count(string text, string part)
-        {
-            return (text.Length - text.Replace(part, string.Empty).Length) / part.Length;
         }
 
         private static string After(string text, string command)

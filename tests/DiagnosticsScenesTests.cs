@@ -31,11 +31,6 @@ namespace DAWCito.Tests
             return output.Substring(output.LastIndexOf("> " + command, StringComparison.Ordinal));
         }
 
-        private static int Count(string text, string part)
-        {
-            return Regex.Matches(text, Regex.Escape(part)).Count;
-        }
-
         [Fact]
         public void MotorStableButtonsAndFullTestReachTheChecklist()
         {
@@ -48,13 +43,13 @@ namespace DAWCito.Tests
             Assert.Contains("Live MIDI: Note Off 60.", output);
             Assert.Contains("METERS JSON\n    {\"master\":{\"left\":", output);
             Assert.Contains("Loop: pending native API", output);
-            Assert.Equal(6, Count(After(output, "show ChecklistText"), "[OK]"));
+            Assert.Equal(6, PlayerRun.Count(After(output, "show ChecklistText"), "[OK]"));
             Assert.Contains("[--] Loop SetLoop API pending", output);
             Assert.Contains("Stop: transport and WASAPI audio stopped.", After(output, "key F8"));
 
             output = PlayerRun.Scene("motorstable", Vst3(folder, "Synth.vst3"), "key F1", "wait 2.6", "show ChecklistText");
             Assert.Contains("FULL TEST finished.", output);
-            Assert.Equal(6, Count(After(output, "show ChecklistText"), "[OK]"));
+            Assert.Equal(6, PlayerRun.Count(After(output, "show ChecklistText"), "[OK]"));
 
             Directory.Delete(Path.Combine(folder, "vst3", "Synth.vst3"));
             output = PlayerRun.Scene("motorstable", Vst3(folder, "Synth.vst3"), "key F7", "show ChecklistText");
@@ -76,16 +71,16 @@ namespace DAWCito.Tests
             Assert.True(File.Exists(Path.Combine(data, "dawcito_fase2_fixture.wav")));
             Func<string, string> unstamped = path => Regex.Replace(File.ReadAllText(path), "\"modifiedUtc\": \"[^\"]*\"", "");
             Assert.Equal(unstamped(project + ".bak"), unstamped(project));
-            Assert.Equal(2, Count(File.ReadAllText(project), "\"durationBeats\""));
+            Assert.Equal(2, PlayerRun.Count(File.ReadAllText(project), "\"durationBeats\""));
             string status = After(output, Manager);
             Assert.Contains("\"scheduledNotesCount\":2,", status);
             Assert.Contains("\"clips\":[{\"id\":9001,\"track\":3,", status);
             Assert.Contains("\"vst3\":[{\"id\":3001,\"track\":2,\"name\":\"Synth\"", status);
-            Assert.Equal(8, Count(After(output, "show ChecklistText"), "[OK]"));
+            Assert.Equal(8, PlayerRun.Count(After(output, "show ChecklistText"), "[OK]"));
 
             output = PlayerRun.Scene("datalayer", plugin, "key F1", "wait 0.5", "show ChecklistText");
             Assert.Contains("FULL FASE 2 TEST finished.", output);
-            Assert.Equal(8, Count(After(output, "show ChecklistText"), "[OK]"));
+            Assert.Equal(8, PlayerRun.Count(After(output, "show ChecklistText"), "[OK]"));
 
             File.WriteAllText(project, "{\"tracks\": [");
             output = PlayerRun.Scene("datalayer", plugin, "key F3", "show ChecklistText");
@@ -102,11 +97,11 @@ namespace DAWCito.Tests
                 "click FadeButton", "click SnapButton", "click SnapButton", "click LoopButton", "click ZoomButton", "click SeekButton",
                 "click PlayPosButton", "show StatusText", "show TimelineRoot", "show ChecklistText", "add DawcitoAudioManager DawcitoAudioManager",
                 "key F9", Manager + "GetTimelinePositionSamples", "key F10", "wait 0.3", Manager + "IsTransportPlaying", "key F1", "wait 0.3");
-            Assert.Equal(2, Count(output, "Native transport not initialized; keeping Fase 3 as visual edit request."));
+            Assert.Equal(2, PlayerRun.Count(output, "Native transport not initialized; keeping Fase 3 as visual edit request."));
             string shown = After(output, "show StatusText");
             foreach (string part in new[] { "playhead sample: 96000", "loop: on 2 -> 10", "zoom: H 1.25x / V 1.12x", "MIDI Chords  1.25-3.25",
                 "MIDI Chords B  3.25-5.25", "Audio Loop  1.5-6.25" }) Assert.Contains(part, shown);
-            Assert.Equal(11, Count(After(output, "show ChecklistText"), "[OK]"));
+            Assert.Equal(11, PlayerRun.Count(After(output, "show ChecklistText"), "[OK]"));
             Assert.Contains("Sent seek to DawcitoAudioManager at sample 96000.", After(output, "key F9"));
             Assert.Contains("GetTimelinePositionSamples\n=> 96000", output);
             Assert.Contains("IsTransportPlaying\n=> true", output);
@@ -125,7 +120,7 @@ namespace DAWCito.Tests
                 Sampler + "StopChord", Sampler + "SetVolume 0.5", Sampler + "PlayC4", Manager + "GetMetersJson", Sampler + "StopC4", Sampler + "PlayTestTone",
                 Manager + "GetMetersJson", Sampler + "StopTestTone", "click StartVSTFlowButton", "click VSTNoteButton", "wait 1", "show VisibleLogText", "key F8");
             Assert.Contains("STATUS: {\"ready\":false,\"driver\":\"WASAPI Shared\"}", output);
-            Assert.Equal(2, Count(output, "] Load canceled."));
+            Assert.Equal(2, PlayerRun.Count(output, "] Load canceled."));
             Assert.Contains("File not found: " + Path.Combine(folder, "missing.wav"), output);
             Assert.Contains("Sample load failed: LoadSampleToInstrument: not a RIFF/WAVE file", output);
             Assert.Contains("Load a WAV first, then play notes.", output);

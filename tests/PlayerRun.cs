@@ -30,6 +30,12 @@ namespace DAWCito.Tests
             return output.ToString();
         }
 
+        /// <summary>How many times a part stands in a text.</summary>
+        public static int Count(string text, string part)
+        {
+            return (text.Length - text.Replace(part, string.Empty).Length) / part.Length;
+        }
+
         /// <summary>Writes a 16-bit stereo PCM WAV of a sine tone.</summary>
         public static string WriteWav(string path, double seconds, int sampleRate = 48000)
         {
