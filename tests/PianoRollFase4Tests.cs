@@ -109,12 +109,13 @@ namespace DAWCito.Tests
             string output = Run(None,
                 At(8.25, 72), "click ToolButton", At(1.5, 64), At(2.5, 67, "shift"), "click CopyButton", At(3.5, 72), "click CopyButton",
                 "key F6", At(3.5, 72), "key F6", At(2.5, 67), At(2.5, 67), "key F6", "key F6", At(10, 84), "key F6", At(12, 60),
-                "key F6", "key F6", At(10.8, 84), At(13.6, 67), "click Key_64", Status, "wait 1", Status);
+                "key F6", "key F6", At(10.8, 84), At(13.6, 67), "click Key_64", Status, "click Key_67", "wait 1", Status);
 
             AssertAll(output, "Click created note: C5 at beat 8.25.", "Selected note: E4 beat 1.", "Erased note: C5.", "G4 muted.", "G4 active.",
                 "Selected note: C6 beat 10.75.", "Selected note: G4 beat 13.5.");
             AssertSteps(output, "pointer click NoteGridRoot 160.3125", "Selected note: G4 beat 2.", "click CopyButton", "Copy: 2 notes", "click CopyButton", "Copy: 1 notes",
-                "click Key_64", "Piano key audition: E4.", Status, "\"liveNotes\":[{\"track\":2,\"channel\":0,\"note\":64,\"velocity\":0.85}]", "wait 1", "", Status, "\"liveNotesCount\":0,");
+                "click Key_64", "Piano key audition: E4.", Status, "\"liveNotes\":[{\"track\":2,\"channel\":0,\"note\":64,\"velocity\":0.85}]", "click Key_67", "Piano key audition: G4.",
+                "wait 1", "", Status, "\"liveNotesCount\":0,");
         }
 
         [Fact]
@@ -198,8 +199,21 @@ namespace DAWCito.Tests
                 "show VST3ScannerWindow/Status", "Selected: Gamma | Loaded: Gamma", Status, "\"vst3\":[{\"id\":4404,\"track\":2,\"name\":\"Gamma\"",
                 "show VST3ScannerWindow", "! no object 'VST3ScannerWindow'");
             Assert.Single(Regex.Matches(output, "PluginName_0"));
-            string cache = File.ReadAllText(Regex.Match(output, "Cache saved to (.*VST3Cache.json)").Groups[1].Value);
-            AssertAll(cache, "\"roots\": \"" + primary + ";" + secondary + "\"", "\"path\": \"" + gamma + "\"");
+            string cachePath = Regex.Match(output, "Cache saved to (.*VST3Cache.json)").Groups[1].Value;
+            AssertAll(File.ReadAllText(cachePath), "\"roots\": \"" + primary + ";" + secondary + "\"", "\"path\": \"" + gamma + "\"");
+
+            // a cache that cannot be written does not leave the scan running
+            File.Delete(cachePath);
+            Directory.CreateDirectory(cachePath);
+            try
+            {
+                output = Run(new[] { "vst3ScanPath=" + primary }, "click ScanVST3Button", "wait 0.5", "click ScanVST3Button", "wait 0.5");
+                Assert.Equal(2, PlayerRun.Count(output, "VST3 scan started."));
+            }
+            finally
+            {
+                Directory.Delete(cachePath);
+            }
         }
 
         [Fact]

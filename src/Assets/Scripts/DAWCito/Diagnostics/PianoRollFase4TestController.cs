@@ -361,6 +361,7 @@ namespace DAWCito.Diagnostics
         public void CreateNoteButton()
         {
             PushUndo();
+            ClearSelection();
             float start = SnapBeat(playheadBeat + 0.5f);
             CreateNoteAt(start, selectedPitch, true);
             AppendLog("Created note from button at beat " + start.ToString("0.###", CultureInfo.InvariantCulture) + ".");
@@ -463,6 +464,11 @@ namespace DAWCito.Diagnostics
 
         public void CutSelected()
         {
+            foreach (PianoNoteModel note in SelectedOrAllCurrentChannel())
+            {
+                note.selected = true;
+            }
+
             CopySelected();
             DeleteSelected();
             AppendLog("Cut: clipboard filled and selected notes removed.");
@@ -936,9 +942,9 @@ namespace DAWCito.Diagnostics
                 return comparison;
             });
 
-            SaveVst3CacheJson();
             vst3ScanRunning = false;
             vst3ScanCoroutine = null;
+            SaveVst3CacheJson();
             SetVst3ScanProgress(1f, "Scan complete: " + vst3CacheEntries.Count + " plugin(s)");
             DrawVst3ScannerWindow();
             AppendLog("VST3 scan complete: " + vst3CacheEntries.Count + " unique plugin(s). Cache saved to " + GetVst3CachePath());
@@ -1603,6 +1609,7 @@ namespace DAWCito.Diagnostics
                     break;
                 default:
                     PushUndo();
+                    ClearSelection();
                     CreateNoteAt(SnapBeat(clickedBeat), clickedPitch, true);
                     AppendLog("Click created note: " + PitchName(clickedPitch) + " at beat " + SnapBeat(clickedBeat).ToString("0.###", CultureInfo.InvariantCulture) + ".");
                     break;
@@ -1702,6 +1709,10 @@ namespace DAWCito.Diagnostics
         private void OnPianoKeyClicked(int pitch)
         {
             selectedPitch = pitch;
+            if (auditionPitch >= 0 && audioManager != null && audioManager.IsInitialized)
+            {
+                audioManager.StopMidiNote(TrackId, currentChannel, auditionPitch);
+            }
             auditionPitch = pitch;
             AppendLog("Piano key audition: " + PitchName(pitch) + ".");
             if (audioManager == null || !audioManager.IsInitialized)
@@ -1858,7 +1869,6 @@ namespace DAWCito.Diagnostics
 
         private void CreateNoteAt(float startBeat, int pitch, bool selected)
         {
-            ClearSelection();
             selectedPitch = pitch;
             AddNoteDirect(startBeat, snapDivisionBeats > 0f ? snapDivisionBeats * 2f : 0.5f, pitch, 100, currentChannel, layers[activeLayerIndex], selected);
             noteEditOk = true;
