@@ -84,6 +84,8 @@ namespace DAWCito.Tests
             string folder = PlayerRun.NewFolder();
             string song = Path.Combine(folder, "song.dawcito");
             File.WriteAllText(Path.Combine(folder, "broken.dawcito"), "not a project {");
+            string mix = Path.Combine(folder, "mix.dawcito"), wav = PlayerRun.WriteWav(Path.Combine(folder, "tone.wav"), 0.1);
+            File.WriteAllText(mix, "{\"mixer\":{\"channels\":[{\"channelId\":3,\"gain\":0.5,\"pan\":-1,\"mute\":true}]},\"audioClips\":[{\"clipId\":12,\"trackId\":3,\"filePath\":\"" + wav + "\"}]}");
             string output = PlayerRun.Scene("boot", Hold,
                 "add Engine DawcitoAudioManager", "add Session DawcitoProjectSession",
                 "call Session DawcitoProjectSession NewProject 'My Song'", "get Session DawcitoProjectSession currentProjectPath",
@@ -96,6 +98,9 @@ namespace DAWCito.Tests
                 "call Session DawcitoProjectSession ApplyCurrentProjectToEngine false",
                 "call Engine DawcitoAudioManager GetStatusJson",
                 "call Session DawcitoProjectSession ApplyCurrentProjectToEngine true",
+                "call Engine DawcitoAudioManager GetStatusJson",
+                "call Session DawcitoProjectSession LoadProject " + mix,
+                "call Session DawcitoProjectSession ApplyCurrentProjectToEngine true",
                 "call Engine DawcitoAudioManager GetStatusJson");
 
             Assert.Contains("currentProjectPath = " + Path.Combine(folder, "unity3d", "DefaultCompany", "DAWCito", "Projects", "My Song.dawcito"), output);
@@ -107,6 +112,8 @@ namespace DAWCito.Tests
             Assert.Contains("\"samplers\":[],", output);
             Assert.Contains("\"scheduledNotesCount\":1,", output);
             Assert.Contains("\"samplers\":[{\"id\":1,", output);
+            Assert.Contains("\"clips\":[{\"id\":12,\"track\":3,", output);
+            Assert.Contains("{\"id\":3,\"gain\":0.5,\"pan\":-1,\"mute\":true,", output);
         }
 
         [Fact]

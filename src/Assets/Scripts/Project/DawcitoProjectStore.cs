@@ -165,7 +165,10 @@ namespace DAWCito.Data
                     if (!string.IsNullOrWhiteSpace(clipPath))
                     {
                         audioManager.AddAudioClip(clip.clipId, clip.trackId, clipPath, clip.timelineStartSample, clip.sourceStartSample, clip.lengthSamples);
-                        audioManager.SetMixerChannel(clip.trackId, 1.0f, 0.0f, false, false);
+                        if (!project.mixer.channels.Exists(channel => channel != null && channel.channelId == clip.trackId))
+                        {
+                            audioManager.SetMixerChannel(clip.trackId, 1.0f, 0.0f, false, false);
+                        }
                     }
                 }
 
