@@ -99,14 +99,16 @@ namespace DAWCito.Tests
         public void TransformsGeneratorsTogglesAndView()
         {
             string output = Run("slide GridVerticalScroll 0.55; click ToolSelect; pointer down Note_1_1; click Quant; show Selection; click TransposeUp; click OctaveUp; show Selection;" +
-                "click TransposeDown; click OctaveDown; click Groove; click Probability; show Selection; show EditPanel; click TransposeUp; click ScaleSnap; show Selection; click ScaleSnap;" +
+                "click TransposeDown; click OctaveDown; click Groove; click Probability; show Selection; show EditPanel; click TransposeUp; click ScaleSnap; show Selection;" +
+                "click TransposeUp; show Selection; click TransposeDown; click ScaleSnap;" +
                 "click Chord; show NoteLayer; click Strum; show Selection; click Arpeggiator; click Legato; click Glue; show Selection; click Split; show Selection;" +
                 "click Duplicate; click Swing; show Selection; click Flam; click Repeat; click Echo; click Ratchet; click Humanize; click Randomize; show NoteLayer;" +
                 "click Snap; show StatusText; click Snap; click Grid; click ZoomIn;" + Zoom + "; click ZoomOut;" + Zoom + "; click Microtiming; click ToolPencil;" + Grid + "100 320;" +
                 "click OpenLayersMidi; click AddLayer; show NoteLayer; click GhostNotes; show NoteLayer");
             InOrder(output, "Quantize applied to 1 note(s).", "active C4\n    beat 0 len 0.5 ", "Transpose Up: 1 note(s).", "Octave Up: 1 note(s).", "active C#5\n",
                 "Groove applied.", "Probability toggled for 1 note(s).", "active C4\n    beat 0 len 0.5 vel 104", "Probability 50%",
-                "Scale Snap enabled.", "active C4\n", "Scale Snap disabled.", "Chord: major triads generated.", "Note_1_9/Label: E4", "Note_1_10/Label: G4",
+                "Scale Snap enabled.", "active C4\n", "active D4\n", "Transpose Down: 1 note(s).", "Scale Snap disabled.", "Chord: major triads generated.",
+                "Note_1_9/Label: E4", "Note_1_10/Label: G4",
                 "Strum applied.", "3 note(s), active G4\n    beat 0.05 ", "Arpeggiator applied.", "Legato applied.", "Glue: merged selected notes.", "1 note(s), active C4\n    beat 0 len 0.75 ",
                 "Note sliced in two.", "active C4\n    beat 0.5 len 0.25 ", "Swing applied.", "active C4\n    beat 0.795 ", "Flam generated.", "Repeat generated.", "Echo generated.",
                 "Ratchet generated.", "Humanize applied.", "Randomize applied.", "Snap disabled.", "Snap: Off 0.25", "Snap enabled.", "Grid: 0.125 beat(s).", "horizontalZoom = 1.2",

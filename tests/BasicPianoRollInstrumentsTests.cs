@@ -55,7 +55,8 @@ namespace DAWCito.Tests
             string folder = Vst3Folders();
             string output = InFolder(folder, new[] { "defaultInstrumentPath=" + PlayerRun.WriteWav(Path.Combine(folder, "piano.wav"), 0.2) },
                 "click OpenVST3Browser", "wait 0.5", "show VST3Browser", "click Category_2", "show VST3Browser/Viewport", "click Category_2",
-                "pointer begindrag VST3BrowserScroll 7 2", "pointer drag VST3BrowserScroll 7 497", "get VST3Browser/Viewport/PluginList RectTransform anchoredPosition",
+                "call VST3BrowserScroll Scrollbar GetHashCode", "pointer begindrag VST3BrowserScroll 7 2", "pointer drag VST3BrowserScroll 7 497",
+                "call VST3BrowserScroll Scrollbar GetHashCode", "get VST3Browser/Viewport/PluginList RectTransform anchoredPosition",
                 "click Plugin_*/LoadVST3#1", "show NativeGuiMessage", Status, "click TitleBar/OpenVST", "click TitleBar/Rescan", "wait 0.5",
                 "pointer begindrag VST3Browser/TitleBar 100 10", "pointer drag VST3Browser/TitleBar 160 50", "get VST3Browser RectTransform anchoredPosition",
                 "click VST3Browser/TitleBar/Close", "wait 0.2", "show MidiText", "show VST3Browser");
@@ -68,6 +69,8 @@ namespace DAWCito.Tests
             Assert.Contains("Category_2/Text: + Synths (4)", folded);
             Assert.Equal(2, Regex.Matches(folded, "/LoadVST3/Text").Count);
             Assert.Matches("\"y\":5[5-9]\\.", After(output, "get VST3Browser/Viewport/PluginList"));
+            // the drag moves the list and keeps the scroll bar it drags
+            Assert.Equal(After(output, "call VST3BrowserScroll"), After(output, "call VST3BrowserScroll", 1));
             Assert.Contains("NativeGuiMessage: Native VST3 GUI opened: Kicker", output);
             JToken plugin = Engine(output, 0)["vst3"].Single();
             Assert.Equal("4404 1 Kicker True", plugin["id"] + " " + plugin["track"] + " " + plugin["name"] + " " + plugin["editorOpen"]);

@@ -37,7 +37,8 @@ namespace DAWCito.Tests
                     "click PlayTrackArea", Status, "click StopTrackArea", "click StopTrackArea",
                     "click OpenAudioLayers", "click LayersTrackAreaWindow/AddLayer", "click TrackAreaBlock/LoadAudio", wav,
                     "click PlaySelectedTrackAreaLayer", Status, "click StopTrackArea", "click StopTrackArea", "click TrackAreaBlock/PlaySong",
-                    "toggle TrackHeader_2_2/Enable off", "pointer down TrackHeader_1_1", "show TrackAreaBlock/StereoEditStatus", "show LayerList/Layer_2/Enabled");
+                    "toggle TrackHeader_2_2/Enable off", "pointer down TrackHeader_1_1", "show TrackAreaBlock/StereoEditStatus", "show LayerList/Layer_2/Enabled",
+                    "get TrackAreaBlock/StereoEditModeLabel RectTransform anchoredPosition");
             }
             finally
             {
@@ -67,6 +68,8 @@ namespace DAWCito.Tests
             Assert.Contains("Play Song: scheduled 69 note event(s) from beat 0.", output);
             Assert.Contains("StereoEditStatus: Editing Left", output);
             Assert.Contains("Layer_2/Enabled: [ ]", output);
+            // the label starts after the Load VST3 button (x 1044, width 82)
+            Assert.Contains("StereoEditModeLabel RectTransform anchoredPosition\nRectTransform.anchoredPosition = {\"x\":1134.0,", output);
         }
 
         [Fact]
@@ -92,8 +95,8 @@ namespace DAWCito.Tests
                 "click LayersTrackAreaWindow/AddClip", "pointer down Clip_1", "click Layer_2/Lock",
                 "click Layer_1/Mute", "click Layer_2/Solo", "toggle Layer_1/Enabled off", Status,
                 "click Layer_2/Duplicate", "show TrackClips", "click Layer_3/Delete",
-                add, add, add, add, add, add, add, "get LayerList RectTransform anchoredPosition", "slide LayerListScroll 1",
-                "get LayerList RectTransform anchoredPosition", "show LayerList/Layer_1/Name",
+                add, add, add, add, add, add, add, "get LayerList RectTransform anchoredPosition", "call LayerListScroll Scrollbar GetHashCode", "slide LayerListScroll 1",
+                "call LayerListScroll Scrollbar GetHashCode", "get LayerList RectTransform anchoredPosition", "show LayerList/Layer_1/Name",
                 "pointer begindrag LayersTrackAreaWindow/TitleBar 100 10", "pointer drag LayersTrackAreaWindow/TitleBar 160 -30",
                 "get LayersTrackAreaWindow RectTransform anchoredPosition", "click LayersTrackAreaWindow/TitleBar/Close", "show LayersTrackAreaWindow");
 
@@ -108,6 +111,7 @@ namespace DAWCito.Tests
             Assert.Contains("[Audio Layers] Deleted: Audio Layer 3 Copy", output);
             Assert.Contains("LayerList RectTransform anchoredPosition\nRectTransform.anchoredPosition = {\"x\":0.0,\"y\":38.0}", output);
             Assert.Contains("LayerList RectTransform anchoredPosition\nRectTransform.anchoredPosition = {\"x\":0.0,\"y\":0.0}", output);
+            Assert.Single(Regex.Matches(output, "GetHashCode\n=> (.*)").Select(match => match.Groups[1].Value).Distinct());
             Assert.Contains("Layer_1/Name: Drums", output);
             Assert.Contains("RectTransform.anchoredPosition = {\"x\":176.0,\"y\":-1716.0}", output);
             Assert.Contains("! no object 'LayersTrackAreaWindow'", output);

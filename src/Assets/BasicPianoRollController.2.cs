@@ -46,9 +46,9 @@ namespace DAWCito.Diagnostics
         private void SetTrackAreaLayersScroll(float value)
         {
             trackAreaLayersScrollValue = Mathf.Clamp01(value);
-            if (trackAreaLayersWindowRoot != null)
+            if (trackAreaLayersListRoot != null)
             {
-                DrawTrackAreaLayersWindow();
+                trackAreaLayersListRoot.anchoredPosition = new Vector2(0f, (1f - trackAreaLayersScrollValue) * Mathf.Max(0f, trackAreaLayersListRoot.sizeDelta.y - TrackAreaLayersListHeight));
             }
         }
 

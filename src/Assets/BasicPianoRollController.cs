@@ -490,15 +490,15 @@ namespace DAWCito.Diagnostics
                 "Stereo Edit Mode:",
                 10,
                 FontStyle.Bold,
-                new Vector2(1070f, -8f),
-                new Vector2(112f, 22f),
+                new Vector2(1134f, -8f),
+                new Vector2(96f, 22f),
                 label
             );
             labelText.alignment = TextAnchor.MiddleLeft;
 
-            CreateStereoEditModeBox(layer, "StereoEditL", "L", TrackAreaStereoEditMode.Left, mode, new Vector2(1186f, -8f), new Vector2(28f, 22f), editable);
-            CreateStereoEditModeBox(layer, "StereoEditR", "R", TrackAreaStereoEditMode.Right, mode, new Vector2(1218f, -8f), new Vector2(28f, 22f), editable);
-            CreateStereoEditModeBox(layer, "StereoEditLR", "L+R", TrackAreaStereoEditMode.Linked, mode, new Vector2(1250f, -8f), new Vector2(44f, 22f), editable);
+            CreateStereoEditModeBox(layer, "StereoEditL", "L", TrackAreaStereoEditMode.Left, mode, new Vector2(1234f, -8f), new Vector2(28f, 22f), editable);
+            CreateStereoEditModeBox(layer, "StereoEditR", "R", TrackAreaStereoEditMode.Right, mode, new Vector2(1266f, -8f), new Vector2(28f, 22f), editable);
+            CreateStereoEditModeBox(layer, "StereoEditLR", "L+R", TrackAreaStereoEditMode.Linked, mode, new Vector2(1298f, -8f), new Vector2(44f, 22f), editable);
 
             Text statusText = CreateText(
                 trackAreaRoot,
@@ -506,8 +506,8 @@ namespace DAWCito.Diagnostics
                 status,
                 10,
                 FontStyle.Bold,
-                new Vector2(1304f, -8f),
-                new Vector2(168f, 22f),
+                new Vector2(1350f, -8f),
+                new Vector2(124f, 22f),
                 editable ? new Color(1f, 0.7f, 0.28f, 1f) : new Color(0.8f, 0.84f, 0.86f, 0.72f)
             );
             statusText.alignment = TextAnchor.MiddleLeft;

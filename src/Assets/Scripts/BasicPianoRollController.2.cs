@@ -82,6 +82,7 @@ namespace DAWCito.Diagnostics
                     {
                         vst3BrowserStatus = "Scan failed: " + ex.Message;
                         vst3BrowserScanRunning = false;
+                        vst3BrowserRedrawPending = true;
                         QueueVst3BrowserLogLocked("[VST3 Browser] Scan failed: " + ex.Message);
                     }
                 }

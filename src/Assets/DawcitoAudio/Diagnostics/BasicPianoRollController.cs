@@ -509,7 +509,7 @@ namespace DAWCito.Diagnostics
                         mute = channel.mute,
                         solo = channel.solo,
                         color = ParseProjectColor(channel.color, channel.channelId),
-                        volume = channel.volume <= 0.0f ? 1.0f : Mathf.Clamp01(channel.volume),
+                        volume = channel.volume < 0.0f ? 1.0f : Mathf.Clamp01(channel.volume),
                         pan = Mathf.Clamp(channel.pan, -1.0f, 1.0f),
                         instrumentPath = channel.instrumentPath,
                         instrumentName = channel.instrumentName,
@@ -572,7 +572,7 @@ namespace DAWCito.Diagnostics
                         mute = projectLayer.mute,
                         solo = projectLayer.solo,
                         color = ParseProjectColor(projectLayer.color, layerIndex + 6),
-                        volume = projectLayer.volume <= 0.0f ? 1.0f : Mathf.Clamp01(projectLayer.volume),
+                        volume = projectLayer.volume < 0.0f ? 1.0f : Mathf.Clamp01(projectLayer.volume),
                         pan = Mathf.Clamp(projectLayer.pan, -1.0f, 1.0f),
                         instrumentPath = projectLayer.instrumentPath,
                         instrumentName = projectLayer.instrumentName,
@@ -602,7 +602,7 @@ namespace DAWCito.Diagnostics
                                      : audioTrack.name,
                                 muted = audioTrack.muted,
                                 solo = audioTrack.solo,
-                                volume = audioTrack.volume <= 0.0f ? 1.0f : Mathf.Clamp01(audioTrack.volume),
+                                volume = audioTrack.volume < 0.0f ? 1.0f : Mathf.Clamp01(audioTrack.volume),
                                 pan = Mathf.Clamp(audioTrack.pan, -1.0f, 1.0f)
                             };
                              if (audioTrack.clipIds != null)
@@ -718,7 +718,7 @@ namespace DAWCito.Diagnostics
                         vstPath = savedLayer.vstPath,
                         vstName = savedLayer.vstName,
                         vstLoaded = false,
-                        volume = savedLayer.volume <= 0.0f ? 1.0f : savedLayer.volume,
+                        volume = savedLayer.volume < 0.0f ? 1.0f : savedLayer.volume,
                         pan = savedLayer.pan,
                         mute = savedLayer.mute,
                         solo = savedLayer.solo,

@@ -845,7 +845,7 @@ namespace DAWCito.Diagnostics
                 note.pitch = Mathf.Clamp(note.pitch + semitones, lowestMidiNote, highestMidiNote);
                 if (scaleSnapEnabled)
                 {
-                    note.pitch = SnapPitchToCMajor(note.pitch);
+                    note.pitch = SnapPitchToCMajor(semitones > 0 && SnapPitchToCMajor(note.pitch) < note.pitch ? note.pitch + 1 : note.pitch);
                 }
             }
             AppendLog(actionName + ": " + targets.Count + " note(s).");
