@@ -73,6 +73,7 @@ namespace DAWCito.Diagnostics
             session.NewMotorStableTemplate();
             lastProjectPath = session.currentProjectPath;
             ApplyDefaultSettings(session.currentProject);
+            ResetChecklist();
             projectOk = true;
             ProjectData p = session.currentProject;
             midiOk = p.midiTracks.Count > 0;
@@ -227,7 +228,7 @@ namespace DAWCito.Diagnostics
         {
             if (session != null) return session;
             session = FindObjectOfType<DawcitoProjectSession>();
-            if (session != null) return session;
+            if (session != null) { session.LogMessage += AppendLog; return session; }
             GameObject go = new GameObject("DawcitoProjectSession");
             go.SetActive(false);
             session = go.AddComponent<DawcitoProjectSession>();

@@ -405,9 +405,10 @@ public static class NativeBridge
 
     public static string GetLastError()
     {
+        string managedError = LastManagedError;
         string nativeError = InvokeString(() => GetLastAudioEngineError(), nameof(GetLastAudioEngineError));
         return string.IsNullOrWhiteSpace(nativeError)
-            ? LastManagedError
+            ? managedError
             : nativeError;
     }
 

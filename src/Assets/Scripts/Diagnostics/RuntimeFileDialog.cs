@@ -90,7 +90,15 @@ namespace DAWCito.Diagnostics
                 line = defaultFileName;
             }
 
-            return Path.GetFullPath(Path.Combine(folder, line));
+            try
+            {
+                return Path.GetFullPath(Path.Combine(folder, line));
+            }
+            catch (Exception exception)
+            {
+                LastError = "Not a valid path: " + line + " (" + exception.Message + ")";
+                return null;
+            }
         }
     }
 }

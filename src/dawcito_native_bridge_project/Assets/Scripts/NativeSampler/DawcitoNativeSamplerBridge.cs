@@ -187,13 +187,14 @@ namespace DAWCito.NativeSampler.Native
 
         public static string GetLastError()
         {
+            string managedError = LastManagedError;
             string nativeError = InvokeString(GetLastAudioEngineError, nameof(GetLastAudioEngineError));
             if (!string.IsNullOrWhiteSpace(nativeError))
             {
                 return nativeError;
             }
 
-            return LastManagedError;
+            return managedError;
         }
 
         private static bool InvokeBool(Func<bool> call, string functionName)
