@@ -195,7 +195,7 @@ namespace DAWCito.Diagnostics
             try
             {
                 DirectoryInfo parent = Directory.GetParent(path);
-                if (parent != null && parent.Parent != null)
+                if (parent != null && parent.Parent != null && !string.IsNullOrWhiteSpace(parent.Name))
                     return parent.Name;
             }
             catch { }

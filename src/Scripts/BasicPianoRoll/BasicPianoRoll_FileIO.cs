@@ -600,7 +600,7 @@ namespace DAWCito.Diagnostics
                 for (int e = 0; e < scannedVst3.Count; e++)
                 {
                     Vst3Entry entry = scannedVst3[e];
-                    if (!string.Equals(string.IsNullOrWhiteSpace(entry.category) ? "VST3" : entry.category, category, StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(entry.category, category, StringComparison.OrdinalIgnoreCase))
                         continue;
                     bool loaded = string.Equals(entry.path, loadedVst3Path, StringComparison.OrdinalIgnoreCase);
                     bool selected = string.Equals(entry.path, selectedVst3Path, StringComparison.OrdinalIgnoreCase);
@@ -648,7 +648,7 @@ namespace DAWCito.Diagnostics
             int count = 0;
             foreach (Vst3Entry entry in scannedVst3)
             {
-                if (string.Equals(string.IsNullOrWhiteSpace(entry.category) ? "VST3" : entry.category, category, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(entry.category, category, StringComparison.OrdinalIgnoreCase))
                     count++;
             }
             return count;
