@@ -476,7 +476,7 @@ namespace UnityEngine.SceneManagement
     }
 }
 
-// Imported by Assets/BasicPianoRollController.cs, which uses nothing from them; a namespace is seen from another
+// Imported by Assets/Scripts/Diagnostics/BasicPianoRollController.ChannelRackAndTrackAreaDrawing.cs, which uses nothing from them; a namespace is seen from another
 // assembly only through a type in it, so each holds one of Unity's.
 namespace UnityEngine.Audio
 {

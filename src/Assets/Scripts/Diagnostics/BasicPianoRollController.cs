@@ -1,445 +1,547 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using DAWCito.Audio;
+using DAWCito.Data;
 using DAWCito.PianoRoll;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace DAWCito.Diagnostics
 {
     public sealed partial class BasicPianoRollController : MonoBehaviour
     {
-        void BuildLegend(Transform parent)
+        private const float ContentWidth = 2100f;
+        private const float ContentHeight = 2440f;
+        private const float GridWidth = 1480f;
+        private const float GridHeight = 520f;
+        private const float KeyboardWidth = 92f;
+        private const float RulerHeight = 28f;
+        private const float VelocityHeight = 120f;
+        private const float ChannelRackWidth = 1480f;
+        private const float ChannelRackHeight = 340f;
+        private const float ChannelRackTopY = -190f;
+        private const float PianoRollMenuHeight = 208f;
+        private const float PianoRollMenuTopY = -548f;
+        private const float PianoRollTopY = -774f;
+        private const float LegendTopY = -1474f;
+        private const float TrackAreaTopY = -1714f;
+        private const float MixerTopY = -2080f;
+        private const float TrackAreaWidth = 1480f;
+        private const float TrackAreaHeight = 330f;
+        private const float TrackAreaRowHeight = 112f;
+        private const float TrackAreaLeftX = 24f;
+        private const float TrackAreaTimelineStartY = -42f;
+        private const float TrackAreaLayersWindowWidth = 760f;
+        private const float TrackAreaLayersWindowHeight = 386f;
+        private const float TrackAreaLayersListHeight = 286f;
+        private const float TrackAreaLayersListRowHeight = 36f;
+        private const int TrackAreaWaveformBars = 256;
+        private const float MixerHeight = 260f;
+        private const float SamplerEnvelopeMaxSeconds = 5f;
+        private const float DefaultSamplerReleaseSeconds = 0.03f;
+        private const int ChannelRackStepCount = 16;
+        private const int MaxLogLines = 18;
+        private static Font cachedUiFont;
+
+        public float viewStartBeat;
+        public int pitchScrollSemitones;
+
+        private DawcitoAudioManager audioManager;
+        private RectTransform contentRoot;
+        private RectTransform gridRoot;
+        private RectTransform gridBackRoot;
+        private RectTransform noteLayer;
+        private RectTransform keyboardRoot;
+        private RectTransform velocityRoot;
+        private RectTransform playheadRoot;
+        private RectTransform channelRackRoot;
+        private RectTransform channelRackStepRoot;
+        private RectTransform channelRackPlayheadRoot;
+        private RectTransform trackAreaRoot;
+        private RectTransform trackAreaBackRoot;
+        private RectTransform trackAreaClipRoot;
+        private RectTransform trackAreaPlayheadRoot;
+        private RectTransform trackAreaLayersWindowRoot;
+        private RectTransform trackAreaLayersListRoot;
+        private RectTransform mixerRoot;
+        private RectTransform midiLayersWindowRoot;
+        private RectTransform layerVstWindowRoot;
+        private RectTransform logPanelRoot;
+        private Text logText;
+        private Text statusText;
+        private Text installedInstrumentsText;
+        private Text selectionText;
+        private Text midiText;
+        private Text editPanelText;
+        private Text samplerEnvelopeText;
+        private Text nativeGuiMessageText;
+        private Text tooltipText;
+        private Slider velocityEditSlider;
+        private Slider probabilityEditSlider;
+        private Slider panEditSlider;
+        private Slider volumeEditSlider;
+        private Slider pitchBendEditSlider;
+        private Slider fineTuneEditSlider;
+        private Slider modulationEditSlider;
+        private Slider expressionEditSlider;
+        private Slider releaseEditSlider;
+        private Slider samplerAttackSlider;
+        private Slider samplerDecaySlider;
+        private Slider samplerSustainSlider;
+        private Slider samplerReleaseSlider;
+        private InputField bpmInputField;
+        private RectTransform vst3BrowserRoot;
+        private RectTransform vst3BrowserListRoot;
+        private Text vst3BrowserStatusText;
+        private Scrollbar vst3BrowserScrollbar;
+        private Scrollbar screenHorizontalScrollbar;
+        private Scrollbar screenVerticalScrollbar;
+        private Scrollbar gridHorizontalScrollbar;
+        private Scrollbar gridVerticalScrollbar;
+        private Scrollbar trackAreaLayersScrollbar;
+        private BasicTool currentTool = BasicTool.Draw;
+        private LayerMidiNoteData selectedNote;
+        private LayerMidiNoteData dragNote;
+        private LayerMidiNoteData velocityDragNote;
+        private RectTransform dragVisualRect;
+        private RectTransform velocityDragRect;
+        private TrackAreaClipData dragTrackAreaClip;
+        private TrackAreaLayerData dragTrackAreaLayer;
+        private RectTransform dragTrackAreaRect;
+        private Vector2 dragStartLocal;
+        private Vector2 dragVisualStartSize;
+        private Vector2 trackAreaDragStartLocal;
+        private Vector2 midiLayersWindowDragStartPointer;
+        private Vector2 midiLayersWindowDragStartPosition;
+        private Vector2 trackAreaLayersWindowDragStartPointer;
+        private Vector2 trackAreaLayersWindowDragStartPosition;
+        private Vector2 vst3BrowserWindowDragStartPointer;
+        private Vector2 vst3BrowserWindowDragStartPosition;
+        private float dragStartBeat;
+        private float dragStartDuration;
+        private float trackAreaDragStartBeat;
+        private float trackAreaDragStartDuration;
+        private int dragStartPitch;
+        private bool dragResize;
+        private bool dragResizeLeft;
+        private bool trackAreaDragResize;
+        private int importedNoteCount;
+        private int scheduledNoteCount;
+        private float playheadBeat;
+        private float nextStatusPoll;
+        private DawPlaybackScope activePlaybackScope = DawPlaybackScope.PianoRoll;
+        private bool hasActivePlaybackScope;
+        private bool secondStopSeeksStartArmed;
+        private bool vst3BrowserScanRunning;
+        private bool vst3BrowserResultsPending;
+        private bool vst3BrowserRedrawPending;
+        private bool scaleSnapEnabled;
+        private bool microtimingEnabled;
+        private bool suppressEditSliderEvents;
+        private int installedInstrumentCount;
+        private bool engineOk;
+        private bool audioOk;
+        private bool instrumentOk;
+        private bool midiOk;
+        private bool midiTempoFound;
+        private List<LayerMidiNoteData> notes { get { return midiLayerManager.GetSelectedLayer().notes; } }
+        private float PixelsPerBeat { get { return 86f * Mathf.Clamp(horizontalZoom, 0.35f, 4f); } }
+        private float PianoRollVisibleBeats { get { return Mathf.Max(0.25f, (GridWidth - KeyboardWidth) / PixelsPerBeat); } }
+        private float RowHeight { get { return 13f * Mathf.Clamp(verticalZoom, 0.75f, 2.2f); } }
+
+        private void OnValidate()
         {
-            CreateText(parent, "LegendTitle", "KEYS / MIDI NOTES / ACTIVE EDIT PANEL", 14, FontStyle.Bold, new Vector2(34f, LegendTopY), new Vector2(420f, 24f), new Color(0.94f, 0.98f, 1f, 1f));
-            CreateLayer(parent, "LegendNormal", new Vector2(34f, -1510f), new Vector2(120f, 28f), new Color(0.95f, 0.43f, 0.12f, 1f));
-            CreateText(parent, "LegendNormalText", "normal note", 11, FontStyle.Normal, new Vector2(164f, -1510f), new Vector2(120f, 28f), new Color(0.9f, 0.92f, 0.93f, 1f));
-            CreateLayer(parent, "LegendSelected", new Vector2(306f, -1510f), new Vector2(120f, 28f), new Color(1f, 0.62f, 0.19f, 1f));
-            CreateText(parent, "LegendSelectedText", "selected", 11, FontStyle.Normal, new Vector2(436f, -1510f), new Vector2(120f, 28f), new Color(0.9f, 0.92f, 0.93f, 1f));
-
-            selectionText = CreateText(parent, "Selection", string.Empty, 12, FontStyle.Normal, new Vector2(620f, LegendTopY), new Vector2(420f, 94f), new Color(1f, 0.9f, 0.7f, 1f));
-            selectionText.alignment = TextAnchor.UpperLeft;
-            selectionText.horizontalOverflow = HorizontalWrapMode.Wrap;
-
-            editPanelText = CreateText(parent, "EditPanel", string.Empty, 12, FontStyle.Normal, new Vector2(1062f, LegendTopY), new Vector2(456f, 94f), new Color(0.86f, 1f, 0.86f, 1f));
-            editPanelText.alignment = TextAnchor.UpperLeft;
-            editPanelText.horizontalOverflow = HorizontalWrapMode.Wrap;
-
-            midiText = CreateText(parent, "MidiText", string.Empty, 12, FontStyle.Normal, new Vector2(1538f, LegendTopY), new Vector2(480f, 94f), new Color(0.82f, 0.93f, 1f, 1f));
-            midiText.alignment = TextAnchor.UpperLeft;
-            midiText.horizontalOverflow = HorizontalWrapMode.Wrap;
-
-            CreateText(parent, "SamplerEnvelopeTitle", "SAMPLER ADSR / ACTIVE LAYER", 12, FontStyle.Bold, new Vector2(34f, -1554f), new Vector2(300f, 20f), new Color(0.94f, 0.98f, 1f, 1f)).alignment = TextAnchor.MiddleLeft;
-            samplerAttackSlider = CreateSamplerEnvelopeSlider(parent, "Attack", new Vector2(34f, -1584f), delegate(float value)
-            {
-                EditSelectedLayerSamplerEnvelope("Attack", layer => layer.samplerAttack = SamplerSliderToSeconds(value));
-            });
-            samplerDecaySlider = CreateSamplerEnvelopeSlider(parent, "Decay", new Vector2(314f, -1584f), delegate(float value)
-            {
-                EditSelectedLayerSamplerEnvelope("Decay", layer => layer.samplerDecay = SamplerSliderToSeconds(value));
-            });
-            samplerSustainSlider = CreateSamplerEnvelopeSlider(parent, "Sustain", new Vector2(34f, -1624f), delegate(float value)
-            {
-                EditSelectedLayerSamplerEnvelope("Sustain", layer => layer.samplerSustain = Mathf.Clamp01(value));
-            });
-            samplerReleaseSlider = CreateSamplerEnvelopeSlider(parent, "Release", new Vector2(314f, -1624f), delegate(float value)
-            {
-                EditSelectedLayerSamplerEnvelope("Release", layer => layer.samplerRelease = SamplerSliderToSeconds(value));
-            });
-            samplerEnvelopeText = CreateText(parent, "SamplerEnvelopeText", string.Empty, 11, FontStyle.Normal, new Vector2(34f, -1660f), new Vector2(540f, TrackAreaLayersListRowHeight), new Color(0.82f, 0.93f, 1f, 1f));
-            samplerEnvelopeText.alignment = TextAnchor.UpperLeft;
-            samplerEnvelopeText.horizontalOverflow = HorizontalWrapMode.Wrap;
-
-            velocityEditSlider = CreateNoteEditSlider(parent, "Velocity", new Vector2(620f, -1584f), delegate(float value)
-            {
-                EditSelectedNotes("Velocity", note => note.velocity = Mathf.Clamp(Mathf.RoundToInt(Mathf.Lerp(1f, 127f, value)), 1, 127));
-            });
-
-            probabilityEditSlider = CreateNoteEditSlider(parent, "Probability", new Vector2(900f, -1584f), delegate(float value)
-            {
-                EditSelectedNotes("Probability", note => note.probability = Mathf.Clamp01(value));
-            });
-
-            panEditSlider = CreateNoteEditSlider(parent, "Pan", new Vector2(1180f, -1584f), delegate(float value)
-            {
-                EditSelectedNotes("Pan", note => note.pan = Mathf.Lerp(-1f, 1f, value));
-            });
-
-            volumeEditSlider = CreateNoteEditSlider(parent, "Volume", new Vector2(1460f, -1584f), delegate(float value)
-            {
-                EditSelectedNotes("Volume", note => note.volume = Mathf.Clamp01(value));
-            });
-
-            pitchBendEditSlider = CreateNoteEditSlider(parent, "Pitch Bend", new Vector2(620f, -1624f), delegate(float value)
-            {
-                EditSelectedNotes("Pitch Bend", note => note.pitchBend = Mathf.Lerp(-1f, 1f, value));
-            });
-
-            fineTuneEditSlider = CreateNoteEditSlider(parent, "Fine Tune", new Vector2(900f, -1624f), delegate(float value)
-            {
-                EditSelectedNotes("Fine Tune", note => note.fineTune = Mathf.Lerp(-1f, 1f, value));
-            });
-
-            modulationEditSlider = CreateNoteEditSlider(parent, "Modulation", new Vector2(1180f, -1624f), delegate(float value)
-            {
-                EditSelectedNotes("Modulation", note => note.modulation = Mathf.Clamp01(value));
-            });
-
-            expressionEditSlider = CreateNoteEditSlider(parent, "Expression", new Vector2(1460f, -1624f), delegate(float value)
-            {
-                EditSelectedNotes("Expression", note => note.expression = Mathf.Clamp01(value));
-            });
-
-            releaseEditSlider = CreateNoteEditSlider(parent, "Release", new Vector2(1740f, -1624f), delegate(float value)
-            {
-                EditSelectedNotes("Release", note => note.release = Mathf.Clamp01(value));
-            });
+            if (logPanelRoot != null) logPanelRoot.gameObject.SetActive(visibleLogPanelEnabled);
         }
-
-        Slider CreateNoteEditSlider(Transform parent, string label, Vector2 position, UnityAction<float> action)
+        private void Start()
         {
-            CreateText(parent, label.Replace(" ", string.Empty) + "Label", label, 10, FontStyle.Bold, position, new Vector2(82f, 18f), new Color(0.88f, 0.93f, 0.94f, 1f)).alignment = TextAnchor.MiddleLeft;
-            Slider slider = CreateSlider(parent, label.Replace(" ", string.Empty) + "Slider", new Vector2(position.x + 86f, position.y), new Vector2(178f, 18f), action);
-            AddTooltip(slider.gameObject, "Edit selected note " + label + ".");
-            return slider;
-        }
-
-        Slider CreateSamplerEnvelopeSlider(Transform parent, string label, Vector2 position, UnityAction<float> action)
-        {
-            string safeLabel = label.Replace(" ", string.Empty);
-            CreateText(parent, "Sampler" + safeLabel + "Label", label, 10, FontStyle.Bold, position, new Vector2(72f, 18f), new Color(0.88f, 0.93f, 0.94f, 1f)).alignment = TextAnchor.MiddleLeft;
-            Slider slider = CreateSlider(parent, "Sampler" + safeLabel + "Slider", new Vector2(position.x + 76f, position.y), new Vector2(180f, 18f), action);
-            AddTooltip(slider.gameObject, "Edit active layer sampler " + label + ".");
-            return slider;
-        }
-
-        void EditSelectedNotes(string label, Action<LayerMidiNoteData> apply)
-        {
-            if (suppressEditSliderEvents)
-            {
-                return;
-            }
-
-            List<LayerMidiNoteData> selection = GetEditableSelection();
-            if (selection.Count == 0)
-            {
-                AppendLog(label + ": select a note first.");
-                return;
-            }
-
-            SaveUndoSnapshot();
-            foreach (LayerMidiNoteData note in selection)
-            {
-                apply(note);
-            }
-            selectedNote = selection[selection.Count - 1];
-            AppendLog(label + " edited for " + selection.Count + " note(s).");
+            EnsureCamera();
+            EnsureEventSystem();
+            BuildUi();
+            AppendLog("basicpianoroll2 listo.");
+            AppendLog("Tecnologia: DawcitoEngineCore -> Transport -> TimelineClock -> Scheduler -> Sampler/VST3/AudioTrack -> Mixer -> WASAPI/ASIO.");
+            var selectedMidiLayer = midiLayerManager.GetSelectedLayer();
+            AppendLog("[MIDI Layers] New layer created: " + selectedMidiLayer.layerName);
+            EnsureDawBlockDefaults();
+            ScanInstalledInstruments();
+            AppendLog("[VST3 Browser] Legacy VST3 list disabled. Use Open VST3 Browser.");
+            InitEngine();
+            LoadDefaultInstrument();
+            LoadDefaultMidi();
             RefreshAll();
         }
 
-        void EditSelectedLayerSamplerEnvelope(string label, Action<MidiLayerData> apply)
+        private void Update()
         {
-            if (suppressEditSliderEvents)
-            {
-                return;
-            }
+            HandleKeyboard();
+            DrainVst3BrowserScan();
 
-            MidiLayerData layer = midiLayerManager.GetSelectedLayer();
-            if (layer == null)
-            {
-                return;
-            }
+            if (Time.unscaledTime < nextStatusPoll) return;
+            nextStatusPoll = Time.unscaledTime + 0.12f;
 
-            apply(layer);
-            NormalizeSamplerEnvelope(layer);
-            ApplySamplerEnvelopeToLayer(layer, false);
+            SyncPlayheadFromEngine();
             RefreshStatus();
-        }
-
-        void RefreshAll()
-        {
-            ClampPianoRollViewStart();
-            SyncGridHorizontalScrollbar();
-            DrawPianoRoll();
-            DrawChannelRack();
-            DrawTrackArea();
-            DrawMixer();
-            RefreshStatus();
-            RefreshLog();
-        }
-
-        void DrawPianoRoll()
-        {
-            ClearChildren(keyboardRoot);
-            ClearChildren(gridBackRoot);
-            ClearChildren(noteLayer);
-            ClearChildren(playheadRoot);
-            ClearChildren(velocityRoot);
-            DrawKeyboardAndGrid();
-            DrawNotes();
-            DrawVelocity();
             DrawPlayheadOnly();
+            DrawDawBlockPlayheads();
         }
 
-        void DrawKeyboardAndGrid()
+        public void InitEngine()
         {
-            int visibleRows = Mathf.Max(12, Mathf.FloorToInt((GridHeight - RulerHeight) / RowHeight));
-            int topPitch = Mathf.Clamp(highestMidiNote - pitchScrollSemitones, lowestMidiNote, highestMidiNote);
-            int bottomPitch = Mathf.Max(lowestMidiNote, topPitch - visibleRows + 1);
-            float pixelsPerBeat = PixelsPerBeat;
-            float visibleBeats = PianoRollVisibleBeats;
-            int startBeat = Mathf.FloorToInt(viewStartBeat);
-            int endBeat = Mathf.CeilToInt(viewStartBeat + visibleBeats);
+            audioManager = EnsureAudioManager();
+            audioManager.settings.preferredDriver = preferredDriver;
+            audioManager.settings.sampleRate = sampleRate;
+            audioManager.settings.bufferSize = bufferSize;
+            audioManager.settings.bpm = bpm;
 
-            for (int pitch = topPitch; pitch >= bottomPitch; pitch--)
-            {
-                int row = topPitch - pitch;
-                float y = RulerHeight + row * RowHeight;
-                bool black = IsBlackKey(pitch);
-                Color keyColor = black ? new Color(0.08f, 0.085f, 0.088f, 1f) : new Color(0.78f, 0.8f, 0.78f, 1f);
-                Color rowColor = black ? new Color(0.046f, 0.062f, 0.069f, 1f) : new Color(0.058f, 0.075f, 0.083f, 1f);
-                CreateLayer(keyboardRoot, "Key_" + pitch, new Vector2(0f, -y), new Vector2(KeyboardWidth, RowHeight - 1f), keyColor);
-                CreateText(keyboardRoot, "KeyLabel_" + pitch, PitchName(pitch), 10, FontStyle.Bold, new Vector2(48f, -y), new Vector2(38f, RowHeight), black ? Color.white : Color.black).alignment = TextAnchor.MiddleRight;
-                CreateLayer(gridBackRoot, "PitchRow_" + pitch, new Vector2(0f, -y), new Vector2(1388f, RowHeight - 1f), rowColor);
-            }
-
-            CreateLayer(gridBackRoot, "Ruler", Vector2.zero, new Vector2(1388f, RulerHeight), new Color(0.08f, 0.103f, 0.113f, 1f));
-            for (int beat = startBeat; beat <= endBeat; beat++)
-            {
-                float x = (beat - viewStartBeat) * pixelsPerBeat;
-                bool measure = beat % 4 == 0;
-                CreateLayer(gridBackRoot, "Beat_" + beat, new Vector2(x, -RulerHeight), new Vector2(measure ? 2f : 1f, GridHeight - RulerHeight), measure ? new Color(0.24f, 0.31f, 0.35f, 1f) : new Color(0.14f, 0.18f, 0.2f, 1f));
-                CreateText(gridBackRoot, "BeatLabel_" + beat, beat.ToString(CultureInfo.InvariantCulture), 10, FontStyle.Bold, new Vector2(x + 4f, -4f), new Vector2(50f, 20f), new Color(0.85f, 0.9f, 0.93f, 1f)).alignment = TextAnchor.MiddleLeft;
-            }
-
-            for (float beat = startBeat; beat <= endBeat; beat += snapBeats)
-            {
-                float x = (beat - viewStartBeat) * pixelsPerBeat;
-                CreateLayer(gridBackRoot, "Sub_" + beat.ToString("0.###", CultureInfo.InvariantCulture), new Vector2(x, -RulerHeight), new Vector2(1f, GridHeight - RulerHeight), new Color(0.1f, 0.13f, 0.15f, 0.55f));
-            }
-        }
-
-        void DrawNotes()
-        {
-            int visibleRows = Mathf.Max(12, Mathf.FloorToInt((GridHeight - RulerHeight) / RowHeight));
-            int topPitch = Mathf.Clamp(highestMidiNote - pitchScrollSemitones, lowestMidiNote, highestMidiNote);
-            int bottomPitch = Mathf.Max(lowestMidiNote, topPitch - visibleRows + 1);
-            float pixelsPerBeat = PixelsPerBeat;
-
-            if (ghostNotesVisible)
-            {
-                foreach (MidiLayerData ghostLayer in midiLayerManager.GetGhostLayers())
-                {
-                    foreach (LayerMidiNoteData note in ghostLayer.notes)
-                    {
-                        DrawLayerNote(note, ghostLayer, topPitch, bottomPitch, pixelsPerBeat, false);
-                    }
-                }
-            }
-
-            MidiLayerData editableLayer = midiLayerManager.GetSelectedLayer();
-            if (!editableLayer.isEnabled)
-            {
-                return;
-            }
-
-            foreach (LayerMidiNoteData note in editableLayer.notes)
-            {
-                DrawLayerNote(note, editableLayer, topPitch, bottomPitch, pixelsPerBeat, true);
-            }
-        }
-
-        void DrawLayerNote(LayerMidiNoteData note, MidiLayerData layer, int topPitch, int bottomPitch, float pixelsPerBeat, bool editable)
-        {
-            if (note.pitch < bottomPitch || note.pitch > topPitch)
-            {
-                return;
-            }
-
-            float x = (note.startBeat - viewStartBeat) * pixelsPerBeat;
-            float width = Mathf.Max(10f, note.durationBeats * pixelsPerBeat);
-            if (x + width < 0f || x > 1388f)
-            {
-                return;
-            }
-            int row = topPitch - note.pitch;
-            float y = RulerHeight + row * RowHeight + 1f;
-            bool selected = editable && IsSelected(note);
-            Color color = editable
-                ? (selected ? new Color(1f, 0.62f, 0.19f, 1f) : layer.layerColor)
-                : layer.layerColor;
-            if (note.muted)
-            {
-                color = new Color(0.32f, 0.35f, 0.37f, 1f);
-            }
-            color.a = editable ? 1f : 0.32f;
-
-            RectTransform rect = CreateLayer(noteLayer, (editable ? "Note_" : "GhostNote_") + layer.layerNumber + "_" + note.noteId, new Vector2(x, -y), new Vector2(width, Mathf.Max(5f, RowHeight - 2f)), color);
-            rect.GetComponent<Image>().raycastTarget = editable;
-            CreateText(rect, "Label", editable ? PitchName(note.pitch) : (layer.layerNumber + ":" + PitchName(note.pitch)), 9, FontStyle.Bold, new Vector2(4f, 0f), new Vector2(Mathf.Max(1f, width - 8f), RowHeight), Color.white).alignment = TextAnchor.MiddleLeft;
-            if (!editable)
-            {
-                return;
-            }
-            CreateLayer(rect, "LeftHandle", new Vector2(0f, 0f), new Vector2(5f, Mathf.Max(5f, RowHeight - 2f)), new Color(1f, 0.9f, 0.54f, 0.9f));
-            CreateLayer(rect, "RightHandle", new Vector2(width - 5f, 0f), new Vector2(5f, Mathf.Max(5f, RowHeight - 2f)), new Color(1f, 0.9f, 0.54f, 1f));
-
-            EventTrigger trigger = rect.gameObject.AddComponent<EventTrigger>();
-            LayerMidiNoteData captured = note;
-            AddTrigger(trigger, EventTriggerType.PointerDown, delegate(BaseEventData data) { OnNotePointerDown(captured, data); });
-            AddTrigger(trigger, EventTriggerType.PointerClick, delegate(BaseEventData data) { OnNotePointerClick(captured, data); });
-            AddTrigger(trigger, EventTriggerType.BeginDrag, delegate(BaseEventData data) { OnNoteBeginDrag(captured, rect, data); });
-            AddTrigger(trigger, EventTriggerType.Drag, delegate(BaseEventData data) { OnNoteDrag(data); });
-            AddTrigger(trigger, EventTriggerType.EndDrag, delegate(BaseEventData _) { OnNoteEndDrag(); });
-        }
-
-        void DrawVelocity()
-        {
-            CreateText(velocityRoot, "VelocityTitle", "Velocity", 12, FontStyle.Bold, new Vector2(8f, -4f), new Vector2(VelocityHeight, 20f), new Color(0.88f, 0.92f, 0.94f, 1f));
-            if (!velocityEditorActive)
-            {
-                CreateText(velocityRoot, "VelocityDisabled", "Velocity editor hidden. Press Velocity to enable.", 11, FontStyle.Normal, new Vector2(128f, -4f), new Vector2(360f, 20f), new Color(0.7f, 0.78f, 0.8f, 1f)).alignment = TextAnchor.MiddleLeft;
-                return;
-            }
-
-            if (!midiLayerManager.GetSelectedLayer().isEnabled)
-            {
-                return;
-            }
-
-            float pixelsPerBeat = PixelsPerBeat;
-            foreach (LayerMidiNoteData note in notes)
-            {
-                float x = (note.startBeat - viewStartBeat) * pixelsPerBeat;
-                if (x < 0f || x > 1388f)
-                {
-                    continue;
-                }
-
-                float height = VelocityBarHeight(note.velocity);
-                float width = Mathf.Clamp(note.durationBeats * pixelsPerBeat - 2f, 8f, 28f);
-                RectTransform rect = CreateLayer(velocityRoot, "Velocity_" + note.noteId, new Vector2(x, VelocityBarTop(height)), new Vector2(width, height), new Color(1f, 0.55f, 0.15f, IsSelected(note) ? 1f : 0.72f));
-                rect.GetComponent<Image>().raycastTarget = true;
-                EventTrigger trigger = rect.gameObject.AddComponent<EventTrigger>();
-                LayerMidiNoteData captured = note;
-                AddTrigger(trigger, EventTriggerType.PointerDown, delegate(BaseEventData data) { OnVelocityPointerDown(captured, rect, data); });
-                AddTrigger(trigger, EventTriggerType.BeginDrag, delegate(BaseEventData data) { OnVelocityDrag(data); });
-                AddTrigger(trigger, EventTriggerType.Drag, delegate(BaseEventData data) { OnVelocityDrag(data); });
-                AddTrigger(trigger, EventTriggerType.EndDrag, delegate(BaseEventData _) { FinishVelocityDrag(); });
-                AddTrigger(trigger, EventTriggerType.PointerUp, delegate(BaseEventData _) { FinishVelocityDrag(); });
-            }
-        }
-
-        void OnVelocityPointerDown(LayerMidiNoteData note, RectTransform velocityRect, BaseEventData data)
-        {
-            PointerEventData pointer = data as PointerEventData;
-            if (note == null || pointer == null || pointer.button != PointerEventData.InputButton.Left)
-            {
-                return;
-            }
-            if (!midiLayerManager.GetSelectedLayer().isEnabled)
-            {
-                AppendLog("[MIDI Layers] Layer disabled: " + midiLayerManager.GetSelectedLayer().layerName);
-                return;
-            }
-
-            SaveUndoSnapshot();
-            SelectOnly(note);
-            velocityDragNote = note;
-            velocityDragRect = velocityRect;
-            ApplyVelocityFromPointer(pointer);
+            engineOk = audioManager.InitializeEngine();
+            audioManager.SetBpm(bpm);
+            AppendLog(engineOk ? "InitEngine OK." : "InitEngine FAIL: " + NativeBridge.GetLastError());
             RefreshStatus();
         }
 
-        void OnVelocityDrag(BaseEventData data)
+        public void StartAudio()
         {
-            if (velocityDragNote == null)
-            {
-                return;
-            }
-
-            PointerEventData pointer = data as PointerEventData;
-            if (pointer == null)
-            {
-                return;
-            }
-
-            ApplyVelocityFromPointer(pointer);
+            if (audioManager == null || !audioManager.IsInitialized) InitEngine();
+            audioOk = audioManager != null && audioManager.StartAudio();
+            AppendLog(audioOk ? "Audio backend started: " + preferredDriver + "." : "StartAudio FAIL: " + NativeBridge.GetLastError());
             RefreshStatus();
         }
 
-        void FinishVelocityDrag()
+        public void Play()
         {
-            if (velocityDragNote == null)
+            PlayPianoRollBlock();
+        }
+
+        public void PlaySong()
+        {
+            PlayWithScope(DawPlaybackScope.Song, "Play Song");
+        }
+
+        public void PlayPianoRollBlock()
+        {
+            PlayWithScope(DawPlaybackScope.PianoRoll, "Piano Roll Play");
+        }
+
+        public void PlayChannelRackBlock()
+        {
+            PlayWithScope(DawPlaybackScope.ChannelRack, "Channel Rack Play");
+        }
+
+        public void PlayTrackAreaBlock()
+        {
+            PlayWithScope(DawPlaybackScope.TrackArea, "Track Area Play");
+        }
+
+        public void PlayOnlySelectedTrackAreaLayer()
+        {
+            PlayWithScope(DawPlaybackScope.TrackAreaSelectedLayer, "Play Only Selected Layer");
+        }
+
+        private void PlayWithScope(DawPlaybackScope scope, string label)
+        {
+            if (audioManager == null || !audioManager.IsInitialized) InitEngine();
+            if (audioManager == null) return;
+            if (!audioManager.IsAudioStarted) StartAudio();
+            secondStopSeeksStartArmed = false;
+
+            if (IsDuplicatePlayRequest(scope))
             {
+                AppendLog(label + ": already playing; duplicate Play ignored.");
+                RefreshStatus();
                 return;
             }
 
-            AppendLog("Velocity resized: " + velocityDragNote.velocity + ".");
-            velocityDragNote = null;
-            velocityDragRect = null;
+            long playbackSample = BeatToSample(playheadBeat);
+            audioManager.StopTransport();
+            StopAllLayerMidiNotes();
+            ScheduleDawScopeToNative(scope);
+            lastEnginePosition = playbackSample;
+            audioManager.SeekSamples(playbackSample);
+            audioManager.PlayTransport();
+            activePlaybackScope = scope;
+            hasActivePlaybackScope = true;
+            AppendLog(label + ": scheduled " + scheduledNoteCount + " note event(s) from beat " + playheadBeat.ToString("0.###", CultureInfo.InvariantCulture) + ".");
+            RefreshStatus();
+        }
+
+        private bool IsDuplicatePlayRequest(DawPlaybackScope scope)
+        {
+            if (!hasActivePlaybackScope || activePlaybackScope != scope) return false;
+            return true;
+        }
+
+        public void Stop()
+        {
+            bool resetToStart = secondStopSeeksStartArmed;
+            if (audioManager != null)
+            {
+                audioManager.StopTransport();
+                StopAllLayerMidiNotes();
+            }
+            hasActivePlaybackScope = false;
+            if (resetToStart)
+            {
+                secondStopSeeksStartArmed = false;
+                SeekStart();
+                return;
+            }
+            secondStopSeeksStartArmed = true;
+            AppendLog("Stop transport.");
+            RefreshStatus();
+        }
+
+        public void SeekStart()
+        {
+            playheadBeat = 0f;
+            hasActivePlaybackScope = false;
+            secondStopSeeksStartArmed = false;
+            if (audioManager != null && audioManager.IsInitialized) audioManager.SeekSamples(0);
+            AppendLog("Seek 0.");
             RefreshAll();
         }
 
-        void ApplyVelocityFromPointer(PointerEventData pointer)
+        public void SetBpmFromInput(string value)
         {
-            if (velocityDragNote == null || velocityRoot == null)
+            double parsedBpm;
+            if (!TryParseBpm(value, out parsedBpm))
             {
+                AppendLog("BPM edit ignored: enter a numeric value between 20 and 300.");
+                RefreshStatus();
                 return;
             }
 
-            Vector2 localPoint;
-            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(velocityRoot, pointer.position, null, out localPoint))
+            ApplyBpm(parsedBpm, "BPM changed from UI");
+        }
+
+        public void ScanVst3()
+        {
+            OpenVst3Browser();
+        }
+
+        public void LoadVst3()
+        {
+            if (string.IsNullOrWhiteSpace(selectedVst3Path))
             {
+                OpenVst3Browser();
+                AppendLog("[VST3 Browser] Select a plugin in the browser, then press Load VST3.");
                 return;
             }
 
-            float minHeight = 6f;
-            float maxHeight = VelocityHeight - 34f;
-            float baseY = -112f;
-            float height = Mathf.Clamp(localPoint.y - baseY, minHeight, maxHeight);
-            float amount = Mathf.InverseLerp(minHeight, maxHeight, height);
-            velocityDragNote.velocity = Mathf.Clamp(Mathf.RoundToInt(Mathf.Lerp(1f, 127f, amount)), 1, 127);
-            UpdateVelocityDragVisual();
+            if (LoadVstToSelectedLayerInternal()) OpenVstWindowForSelectedLayer();
         }
 
-        void UpdateVelocityDragVisual()
+        public void OpenWindowVst3()
         {
-            if (velocityDragRect == null || velocityDragNote == null)
+            OpenVstWindowForSelectedLayer();
+        }
+
+        public void LoadDefaultInstrument()
+        {
+            LoadInstrument(defaultInstrumentPath, defaultInstrumentRootNote);
+        }
+
+        public void OpenInstrument()
+        {
+            string selectedPath = string.Empty;
+            selectedPath = RuntimeFileDialog.OpenInstrumentFile("Load Instrument", instrumentsRootPath);
+            if (string.IsNullOrWhiteSpace(selectedPath))
             {
+                AppendLog(string.IsNullOrWhiteSpace(RuntimeFileDialog.LastError) ? "Load Instrument canceled." : "Load Instrument dialog FAIL: " + RuntimeFileDialog.LastError);
                 return;
             }
 
-            float height = VelocityBarHeight(velocityDragNote.velocity);
-            velocityDragRect.anchoredPosition = new Vector2(velocityDragRect.anchoredPosition.x, VelocityBarTop(height));
-            velocityDragRect.sizeDelta = new Vector2(velocityDragRect.sizeDelta.x, height);
+            LoadInstrument(selectedPath, SelectedOrDefaultRootNote());
         }
 
-        static float VelocityBarHeight(int velocity)
+        public void LoadDefaultMidi()
         {
-            return Mathf.Lerp(6f, VelocityHeight - 34f, Mathf.Clamp(velocity, 1, 127) / 127f);
+            LoadMidi(defaultMidiPath, midiLayerManager.GetSelectedLayer());
         }
 
-        static float VelocityBarTop(float height)
+        public void OpenMidi()
         {
-            return -(112f - height);
-        }
-
-        void DrawPlayheadOnly()
-        {
-            if (playheadRoot == null)
+            var targetLayer = midiLayerManager.GetSelectedLayer();
+            string selectedPath = string.Empty;
+            selectedPath = RuntimeFileDialog.OpenMidiFile("Import MIDI", Path.GetDirectoryName(defaultMidiPath));
+            if (string.IsNullOrWhiteSpace(selectedPath))
             {
+                AppendLog(string.IsNullOrWhiteSpace(RuntimeFileDialog.LastError) ? "Import MIDI canceled." : "Import MIDI dialog FAIL: " + RuntimeFileDialog.LastError);
                 return;
             }
 
-            ClearChildren(playheadRoot);
-            float x = (playheadBeat - viewStartBeat) * PixelsPerBeat;
-            if (x >= 0f && x <= 1388f)
+            LoadMidi(selectedPath, targetLayer);
+        }
+
+        public void NewMidi()
+        {
+            SaveUndoSnapshot();
+            notes.Clear();
+            ClearSelection();
+            playheadBeat = 0f;
+            importedNoteCount = 0;
+            midiOk = true;
+            AppendLog("New MIDI: empty clip created in selected layer.");
+            RefreshAll();
+        }
+
+        public void ExportMidi()
+        {
+            string path = string.Empty;
+            path = RuntimeFileDialog.SaveMidiFile("Export MIDI", Application.persistentDataPath, "DAWCito Piano Roll.mid");
+            if (string.IsNullOrWhiteSpace(path))
             {
-                CreateLayer(playheadRoot, "Playhead", new Vector2(x, 0f), new Vector2(3f, GridHeight), new Color(1f, 0.55f, 0.08f, 1f));
+                AppendLog(string.IsNullOrWhiteSpace(RuntimeFileDialog.LastError) ? "Export MIDI canceled." : "Export MIDI dialog FAIL: " + RuntimeFileDialog.LastError);
+                return;
             }
+
+            try
+            {
+                WriteMidiFile(path);
+                AppendLog("Export MIDI OK: " + Path.GetFileName(path));
+            }
+            catch (Exception ex)
+            {
+                AppendLog("Export MIDI FAIL: " + ex.Message);
+            }
+        }
+
+        public void ExportAudio()
+        {
+            string path = string.Empty;
+            path = RuntimeFileDialog.SaveWavFile("Export WAV", Application.persistentDataPath, "DAWCito Render.wav");
+            if (string.IsNullOrWhiteSpace(path))
+            {
+                AppendLog(string.IsNullOrWhiteSpace(RuntimeFileDialog.LastError) ? "Export MP3/WAV canceled." : "Export MP3/WAV dialog FAIL: " + RuntimeFileDialog.LastError);
+                return;
+            }
+
+            try
+            {
+                path = EnsureExtension(path, ".wav");
+                WriteSilentWav(path, Mathf.Max(1f, SongLengthBeats() * 60f / (float)bpm));
+                AppendLog("Export WAV structure ready: offline native render is not implemented yet, placeholder WAV written.");
+                AppendLog("Export MP3 prepared: MP3 encoder support is not available yet.");
+            }
+            catch (Exception ex)
+            {
+                AppendLog("Export MP3/WAV FAIL: " + ex.Message);
+            }
+        }
+        public void NewProject()
+        {
+            var projectData = ProjectData.CreateDefault("Untitled DAWCito Project");
+            ApplyProjectData(projectData, string.Empty, false);
+            AppendLog("New Project: empty .dawcito session created.");
+        }
+
+        public void OpenProject()
+        {
+            string selectedPath = PromptOpenProjectPath();
+            if (string.IsNullOrWhiteSpace(selectedPath))
+            {
+                AppendLog(string.IsNullOrWhiteSpace(RuntimeFileDialog.LastError) ? "Open Project canceled." : "Open Project dialog FAIL: " + RuntimeFileDialog.LastError);
+                return;
+            }
+
+            ProjectData projectData;
+            string errorMessage;
+            if (DawcitoProjectStore.TryLoad(selectedPath, out projectData, out errorMessage))
+            {
+                ApplyProjectData(projectData, selectedPath, true);
+                AppendLog("Open Project OK: " + Path.GetFileName(currentProjectPath));
+                return;
+            }
+
+            AppendLog("Open Project FAIL: " + errorMessage);
+        }
+
+        public void SaveProject()
+        {
+            string targetPath = currentProjectPath;
+            if (string.IsNullOrWhiteSpace(targetPath)) targetPath = PromptSaveProjectPath();
+            if (string.IsNullOrWhiteSpace(targetPath))
+            {
+                AppendLog(string.IsNullOrWhiteSpace(RuntimeFileDialog.LastError) ? "Save Project canceled." : "Save Project dialog FAIL: " + RuntimeFileDialog.LastError);
+                return;
+            }
+
+            targetPath = DawcitoProjectStore.NormalizeProjectPath(targetPath);
+            var projectData = CaptureCurrentProjectData(ProjectNameFromPathOrCurrent(targetPath));
+            string errorMessage;
+            if (DawcitoProjectStore.TrySave(projectData, targetPath, out errorMessage))
+            {
+                currentProjectPath = targetPath;
+                currentProjectName = projectData.projectName;
+                AppendLog("Save Project OK: " + Path.GetFileName(currentProjectPath));
+                return;
+            }
+
+            AppendLog("Save Project FAIL: " + errorMessage);
+        }
+
+
+        private static string EnsureExtension(string path, string extension)
+        {
+            if (string.IsNullOrWhiteSpace(path) || string.IsNullOrWhiteSpace(extension)) return path;
+            if (!string.IsNullOrEmpty(Path.GetExtension(path))) return path;
+            return Path.ChangeExtension(path, extension);
+        }
+
+        private string PromptOpenProjectPath()
+        {
+            string initialDirectory = EnsureDefaultProjectDirectory();
+            return RuntimeFileDialog.OpenProjectFile("Open Project", initialDirectory);
+        }
+
+        private string PromptSaveProjectPath()
+        {
+            string initialDirectory = EnsureDefaultProjectDirectory();
+            string initialFileName = DefaultProjectFileName();
+            return RuntimeFileDialog.SaveProjectFile("Save Project", initialDirectory, initialFileName);
+        }
+
+        private string EnsureDefaultProjectDirectory()
+        {
+            try
+            {
+                string directory = !string.IsNullOrWhiteSpace(currentProjectPath) ? Path.GetDirectoryName(currentProjectPath) : DawcitoProjectStore.GetDefaultProjectsDirectory();
+                if (string.IsNullOrWhiteSpace(directory)) directory = Application.persistentDataPath;
+                Directory.CreateDirectory(directory);
+                return directory;
+            }
+            catch (Exception ex)
+            {
+                AppendLog("Project directory fallback: " + ex.Message);
+                return Application.persistentDataPath;
+            }
+        }
+
+        private string DefaultProjectFileName()
+        {
+            string safeName = !string.IsNullOrWhiteSpace(currentProjectPath) ? Path.GetFileName(currentProjectPath) : SanitizeProjectFileName(currentProjectName) + ".dawcito";
+            if (!string.IsNullOrWhiteSpace(safeName)) return safeName;
+            return "Untitled DAWCito Project.dawcito";
+        }
+
+        private string ProjectNameFromPathOrCurrent(string path)
+        {
+            if (!string.IsNullOrWhiteSpace(path))
+            {
+                string fromPath = Path.GetFileNameWithoutExtension(path);
+                if (!string.IsNullOrWhiteSpace(fromPath)) return fromPath;
+            }
+            if (!string.IsNullOrWhiteSpace(currentProjectName)) return currentProjectName;
+            return "Untitled DAWCito Project";
+        }
+
+        private static string SanitizeProjectFileName(string value)
+        {
+            string safe = string.IsNullOrWhiteSpace(value) ? "Untitled DAWCito Project" : value.Trim();
+            foreach (char c in Path.GetInvalidFileNameChars()) safe = safe.Replace(c, '_');
+            if (!string.IsNullOrWhiteSpace(safe)) return safe;
+            return "Untitled DAWCito Project";
         }
     }
 }
