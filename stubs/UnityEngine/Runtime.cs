@@ -476,19 +476,3 @@ namespace UnityEngine.SceneManagement
     }
 }
 
-// Imported by Assets/Scripts/Diagnostics/BasicPianoRollController.ChannelRackAndTrackAreaDrawing.cs, which uses nothing from them; a namespace is seen from another
-// assembly only through a type in it, so each holds one of Unity's.
-namespace UnityEngine.Audio
-{
-    public class AudioMixer : Object
-    {
-    }
-}
-
-namespace UnityEngine.Rendering
-{
-    public enum ShadowCastingMode
-    {
-        Off
-    }
-}

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Runtime.InteropServices;
 using DAWCito.Audio;
 using DAWCito.PianoRoll;
 using UnityEngine;

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Runtime.InteropServices;
-using DAWCito.Diagnostics;
 using DAWCito.PianoRoll;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,13 +1,9 @@
-using System;
 using System.Globalization;
-using System.Linq;
 using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.Audio;
 using UnityEngine.SceneManagement;
 using UnityEngine.EventSystems;
-using UnityEngine.Rendering;
 
 namespace DAWCito.Diagnostics
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using DAWCito.Audio;
 using DAWCito.Data;
 using DAWCito.PianoRoll;
 using UnityEngine;

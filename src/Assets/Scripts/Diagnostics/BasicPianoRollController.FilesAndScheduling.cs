@@ -5,7 +5,6 @@ using DAWCito.Audio;
 using DAWCito.PianoRoll;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.Events;
 using UnityEngine.UI;
 
 namespace DAWCito.Diagnostics

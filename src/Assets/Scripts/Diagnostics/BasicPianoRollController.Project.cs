@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using DAWCito.Audio;
 using DAWCito.Data;
 using DAWCito.PianoRoll;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace DAWCito.Diagnostics

@@ -1,14 +1,11 @@
 using System.Collections.Generic;
 using System;
-using System.Collections;
 using System.Globalization;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Text;
 using DAWCito.Audio;
 using DAWCito.PianoRoll;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 

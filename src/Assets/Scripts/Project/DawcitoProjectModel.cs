@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DAWCito.Audio;
-using UnityEngine;
 
 namespace DAWCito.Data
 {
