@@ -344,8 +344,7 @@ namespace DAWCito.Diagnostics
 
         public void OpenInstrument()
         {
-            string selectedPath = string.Empty;
-            selectedPath = RuntimeFileDialog.OpenInstrumentFile("Load Instrument", instrumentsRootPath);
+            string selectedPath = RuntimeFileDialog.OpenInstrumentFile("Load Instrument", instrumentsRootPath);
             if (string.IsNullOrWhiteSpace(selectedPath))
             {
                 AppendLog(string.IsNullOrWhiteSpace(RuntimeFileDialog.LastError) ? "Load Instrument canceled." : "Load Instrument dialog FAIL: " + RuntimeFileDialog.LastError);
@@ -363,8 +362,7 @@ namespace DAWCito.Diagnostics
         public void OpenMidi()
         {
             var targetLayer = midiLayerManager.GetSelectedLayer();
-            string selectedPath = string.Empty;
-            selectedPath = RuntimeFileDialog.OpenMidiFile("Import MIDI", Path.GetDirectoryName(defaultMidiPath));
+            string selectedPath = RuntimeFileDialog.OpenMidiFile("Import MIDI", Path.GetDirectoryName(defaultMidiPath));
             if (string.IsNullOrWhiteSpace(selectedPath))
             {
                 AppendLog(string.IsNullOrWhiteSpace(RuntimeFileDialog.LastError) ? "Import MIDI canceled." : "Import MIDI dialog FAIL: " + RuntimeFileDialog.LastError);
@@ -388,8 +386,7 @@ namespace DAWCito.Diagnostics
 
         public void ExportMidi()
         {
-            string path = string.Empty;
-            path = RuntimeFileDialog.SaveMidiFile("Export MIDI", Application.persistentDataPath, "DAWCito Piano Roll.mid");
+            string path = RuntimeFileDialog.SaveMidiFile("Export MIDI", Application.persistentDataPath, "DAWCito Piano Roll.mid");
             if (string.IsNullOrWhiteSpace(path))
             {
                 AppendLog(string.IsNullOrWhiteSpace(RuntimeFileDialog.LastError) ? "Export MIDI canceled." : "Export MIDI dialog FAIL: " + RuntimeFileDialog.LastError);
@@ -409,8 +406,7 @@ namespace DAWCito.Diagnostics
 
         public void ExportAudio()
         {
-            string path = string.Empty;
-            path = RuntimeFileDialog.SaveWavFile("Export WAV", Application.persistentDataPath, "DAWCito Render.wav");
+            string path = RuntimeFileDialog.SaveWavFile("Export WAV", Application.persistentDataPath, "DAWCito Render.wav");
             if (string.IsNullOrWhiteSpace(path))
             {
                 AppendLog(string.IsNullOrWhiteSpace(RuntimeFileDialog.LastError) ? "Export MP3/WAV canceled." : "Export MP3/WAV dialog FAIL: " + RuntimeFileDialog.LastError);

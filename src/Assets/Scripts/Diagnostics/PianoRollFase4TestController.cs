@@ -825,10 +825,9 @@ namespace DAWCito.Diagnostics
 
         public void OpenAndLoadInstrument()
         {
-            string selectedPath = string.Empty;
             AppendLog("Load Instrument: runtime file dialog is editor-only; scanning configured paths.");
             ScanInstrumentFormats();
-            selectedPath = selectedInstrumentFormat == null ? string.Empty : selectedInstrumentFormat.path;
+            string selectedPath = selectedInstrumentFormat == null ? string.Empty : selectedInstrumentFormat.path;
             if (string.IsNullOrWhiteSpace(selectedPath))
             {
                 AppendLog("Load Instrument canceled.");
