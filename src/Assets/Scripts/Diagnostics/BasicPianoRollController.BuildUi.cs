@@ -166,7 +166,7 @@ namespace DAWCito.Diagnostics
                 y,
                 "ExportWavTop",
                 "Export WAV",
-                KeyboardWidth,
+                92f,
                 ExportAudio,
                 "Export a WAV render."
             );
@@ -174,10 +174,10 @@ namespace DAWCito.Diagnostics
                     parent,
                     "Title",
                     "DAWCITO basicpianoroll2",
-                    ChannelRackStepCount,
+                    16,
                     FontStyle.Bold,
                     new Vector2(34f, topBarY - 42f),
-                    new Vector2(470f, RulerHeight),
+                    new Vector2(470f, 28f),
                     new Color(0.92f, 0.96f, 0.98f, 1f)
                 )
                 .alignment = TextAnchor.MiddleLeft;
@@ -188,7 +188,7 @@ namespace DAWCito.Diagnostics
                 12,
                 FontStyle.Bold,
                 new Vector2(540f, topBarY - 42f),
-                new Vector2(300f, RulerHeight),
+                new Vector2(300f, 28f),
                 new Color(1f, 0.78f, 0.45f, 1f)
             );
             installedInstrumentsText.alignment = TextAnchor.MiddleLeft;
@@ -245,7 +245,7 @@ namespace DAWCito.Diagnostics
                 y,
                 "PlaySong",
                 "PLAY SONG",
-                KeyboardWidth,
+                92f,
                 PlaySong,
                 "Play Channel Rack, Piano Roll, and Track Area from the current position."
             );
@@ -315,7 +315,7 @@ namespace DAWCito.Diagnostics
                 y,
                 "LoadMidi",
                 "Import MIDI",
-                KeyboardWidth,
+                92f,
                 OpenMidi,
                 "Import a .mid file into the current layer."
             );
@@ -325,7 +325,7 @@ namespace DAWCito.Diagnostics
                 y,
                 "ExportMidi",
                 "Export MIDI",
-                KeyboardWidth,
+                92f,
                 ExportMidi,
                 "Export the current MIDI layers to .mid."
             );
@@ -474,7 +474,7 @@ namespace DAWCito.Diagnostics
                 y,
                 "InvertSelection",
                 "Invert Selection",
-                TrackAreaRowHeight,
+                112f,
                 InvertSelection,
                 "Invert the current note selection."
             );
@@ -647,7 +647,7 @@ namespace DAWCito.Diagnostics
                 y,
                 "GhostNotes",
                 "Ghost Notes",
-                KeyboardWidth,
+                92f,
                 ToggleGhostNotes,
                 "Show or hide notes from ghost layers."
             );
@@ -703,7 +703,7 @@ namespace DAWCito.Diagnostics
                 12,
                 FontStyle.Bold,
                 new Vector2(1450f, topBarY - 126f),
-                new Vector2(600f, RulerHeight),
+                new Vector2(600f, 28f),
                 new Color(1f, 0.78f, 0.45f, 1f)
             );
             nativeGuiMessageText.alignment = TextAnchor.MiddleLeft;
@@ -731,7 +731,7 @@ namespace DAWCito.Diagnostics
             string tooltip
         )
         {
-            Button button = CreateButton(parent, name, label, new Vector2(x, y), new Vector2(width, TrackAreaLeftX), action, tooltip);
+            Button button = CreateButton(parent, name, label, new Vector2(x, y), new Vector2(width, 24f), action, tooltip);
             x += width + 6f;
             return button;
         }
@@ -742,7 +742,7 @@ namespace DAWCito.Diagnostics
                 parent,
                 "PianoRollShell",
                 new Vector2(TrackAreaLeftX, PianoRollTopY),
-                new Vector2(1480f, 658f),
+                new Vector2(GridWidth, 658f),
                 new Color(0.043f, 0.057f, 0.064f, 1f)
             );
 
@@ -789,13 +789,13 @@ namespace DAWCito.Diagnostics
                 new Vector2(1388f, VelocityHeight),
                 new Color(0.047f, 0.058f, 0.064f, 1f)
             );
-            EventTrigger grabEvents = gridRoot.gameObject.AddComponent<EventTrigger>();
-            AddTrigger(grabEvents, EventTriggerType.PointerClick, OnGridClick);
+            EventTrigger gridTrigger = gridRoot.gameObject.AddComponent<EventTrigger>();
+            AddTrigger(gridTrigger, EventTriggerType.PointerClick, OnGridClick);
 
             gridHorizontalScrollbar = CreateScrollbar(
                 parent,
                 "GridHorizontalScroll",
-                new Vector2(VelocityHeight, -1446f),
+                new Vector2(120f, -1446f),
                 new Vector2(1060f, 14f),
                 false
             );
@@ -816,14 +816,14 @@ namespace DAWCito.Diagnostics
                 parent,
                 "ChannelRackBlock",
                 new Vector2(TrackAreaLeftX, ChannelRackTopY),
-                new Vector2(1480f, ChannelRackHeight),
+                new Vector2(ChannelRackWidth, ChannelRackHeight),
                 new Color(0.047f, 0.058f, 0.064f, 1f)
             );
             trackAreaRoot = CreateLayer(
                 parent,
                 "TrackAreaBlock",
                 new Vector2(TrackAreaLeftX, TrackAreaTopY),
-                new Vector2(1480f, TrackAreaHeight),
+                new Vector2(TrackAreaWidth, TrackAreaHeight),
                 new Color(0.043f, 0.055f, 0.062f, 1f)
             );
             mixerRoot = CreateLayer(
@@ -974,7 +974,7 @@ namespace DAWCito.Diagnostics
                     14,
                     FontStyle.Bold,
                     new Vector2(12f, -8f),
-                    new Vector2(160f, TrackAreaLeftX),
+                    new Vector2(160f, 24f),
                     new Color(0.94f, 0.98f, 1f, 1f)
                 )
                 .alignment = TextAnchor.MiddleLeft;
@@ -983,7 +983,7 @@ namespace DAWCito.Diagnostics
                 "PlayChannelRack",
                 "Play",
                 new Vector2(190f, -8f),
-                new Vector2(58f, TrackAreaLeftX),
+                new Vector2(58f, 24f),
                 PlayChannelRackBlock,
                 "Play only Channel Rack."
             );
@@ -992,7 +992,7 @@ namespace DAWCito.Diagnostics
                 "StopChannelRack",
                 "Stop",
                 new Vector2(256f, -8f),
-                new Vector2(58f, TrackAreaLeftX),
+                new Vector2(58f, 24f),
                 Stop,
                 "Stop Channel Rack playback."
             );
@@ -1001,7 +1001,7 @@ namespace DAWCito.Diagnostics
                 "PlaySong",
                 "Play Song",
                 new Vector2(322f, -8f),
-                new Vector2(86f, TrackAreaLeftX),
+                new Vector2(86f, 24f),
                 PlaySong,
                 "Play all DAW blocks together."
             );
@@ -1010,7 +1010,7 @@ namespace DAWCito.Diagnostics
                 "AddChannel",
                 "+",
                 new Vector2(416f, -8f),
-                new Vector2(30f, TrackAreaLeftX),
+                new Vector2(30f, 24f),
                 () => AddChannelRackChannel(true),
                 "Add Channel Rack channel."
             );
@@ -1019,39 +1019,39 @@ namespace DAWCito.Diagnostics
                 "OpenVST3",
                 "VST3",
                 new Vector2(454f, -8f),
-                new Vector2(54f, TrackAreaLeftX),
+                new Vector2(54f, 24f),
                 OpenVst3Browser,
                 "Open VST3 browser."
             );
 
-            float stepWidth = 1388f;
-            float headerHeight = 298f;
+            float timelineWidth = 1388f;
+            float bodyHeight = 298f;
             CreateLayer(
                 channelRackRoot,
                 "ChannelHeaderBack",
-                new Vector2(0f, TrackAreaTimelineStartY),
-                new Vector2(KeyboardWidth, headerHeight),
+                new Vector2(0f, -42f),
+                new Vector2(92f, bodyHeight),
                 new Color(0.055f, 0.068f, 0.076f, 1f)
             );
             channelRackStepRoot = CreateLayer(
                 channelRackRoot,
                 "Steps",
-                new Vector2(KeyboardWidth, TrackAreaTimelineStartY),
-                new Vector2(stepWidth, headerHeight),
+                new Vector2(92f, -42f),
+                new Vector2(timelineWidth, bodyHeight),
                 new Color(0.052f, 0.066f, 0.074f, 1f)
             );
-            DrawChannelRackRuler(stepWidth, headerHeight);
-            float rowsTop = 50f;
+            DrawChannelRackRuler(timelineWidth, bodyHeight);
+            float rowHeight = 50f;
             for (int i = 0; i < channelRackChannels.Count; i++)
             {
-                DrawChannelRackRow(channelRackChannels[i], i, rowsTop, stepWidth);
+                DrawChannelRackRow(channelRackChannels[i], i, rowHeight, timelineWidth);
             }
 
             channelRackPlayheadRoot = CreateLayer(
                 channelRackRoot,
                 "Playhead",
-                new Vector2(KeyboardWidth, TrackAreaTimelineStartY),
-                new Vector2(stepWidth, headerHeight),
+                new Vector2(92f, -42f),
+                new Vector2(timelineWidth, bodyHeight),
                 new Color(0f, 0f, 0f, 0f)
             );
             channelRackPlayheadRoot.SetAsLastSibling();

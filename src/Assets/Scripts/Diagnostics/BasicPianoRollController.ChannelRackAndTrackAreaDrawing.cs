@@ -274,14 +274,14 @@ namespace DAWCito.Diagnostics
                 );
             }
 
-            string instrumentShort = string.IsNullOrWhiteSpace(channel.instrumentName)
+            string instrumentLabel = string.IsNullOrWhiteSpace(channel.instrumentName)
                 ? "None"
                 : channel.instrumentName;
 
             Text instrumentText = CreateText(
                 header,
                 "Instrument",
-                Shorten(instrumentShort, 12),
+                Shorten(instrumentLabel, 12),
                 7,
                 FontStyle.Normal,
                 new Vector2(5f, -39f),
@@ -424,14 +424,14 @@ namespace DAWCito.Diagnostics
                 trackAreaRoot,
                 "TrackHeader",
                 new Vector2(0f, TrackAreaTimelineStartY),
-                new Vector2(KeyboardWidth, 288f),
+                new Vector2(92f, 288f),
                 new Color(0.055f, 0.068f, 0.076f, 1f)
             );
 
             trackAreaBackRoot = CreateLayer(
                 trackAreaRoot,
                 "TrackBack",
-                new Vector2(KeyboardWidth, TrackAreaTimelineStartY),
+                new Vector2(92f, TrackAreaTimelineStartY),
                 new Vector2(timelineWidth, 288f),
                 new Color(0.052f, 0.066f, 0.074f, 1f)
             );
@@ -439,7 +439,7 @@ namespace DAWCito.Diagnostics
             trackAreaClipRoot = CreateLayer(
                 trackAreaRoot,
                 "TrackClips",
-                new Vector2(KeyboardWidth, -72f),
+                new Vector2(92f, -72f),
                 new Vector2(timelineWidth, 258f),
                 new Color(0f, 0f, 0f, 0f)
             );
@@ -447,7 +447,7 @@ namespace DAWCito.Diagnostics
             trackAreaPlayheadRoot = CreateLayer(
                 trackAreaRoot,
                 "TrackPlayhead",
-                new Vector2(KeyboardWidth, TrackAreaTimelineStartY),
+                new Vector2(92f, TrackAreaTimelineStartY),
                 new Vector2(timelineWidth, 288f),
                 new Color(0f, 0f, 0f, 0f)
             );
@@ -476,7 +476,7 @@ namespace DAWCito.Diagnostics
                     : StereoEditModeStatusText(mode);
             }
 
-            Color label = editable
+            Color labelColor = editable
                 ? new Color(0.94f, 0.98f, 1f, 1f)
                 : new Color(0.72f, 0.78f, 0.8f, 0.62f);
 
@@ -488,7 +488,7 @@ namespace DAWCito.Diagnostics
                 FontStyle.Bold,
                 new Vector2(1134f, -8f),
                 new Vector2(96f, 22f),
-                label
+                labelColor
             );
             labelText.alignment = TextAnchor.MiddleLeft;
 
@@ -615,7 +615,7 @@ namespace DAWCito.Diagnostics
                 CreateLayer(
                     trackAreaBackRoot,
                     "Beat_" + beat,
-                    new Vector2(x, -28),
+                    new Vector2(x, -RulerHeight),
                     new Vector2(isBar ? 2 : 1, 258),
                     isBar
                         ? new Color(0.24f, 0.31f, 0.35f, 1f)
@@ -648,7 +648,7 @@ namespace DAWCito.Diagnostics
                         CreateLayer(
                             trackAreaBackRoot,
                             "Sub_" + beat.ToString(CultureInfo.InvariantCulture) + "_" + sub.ToString("0.###", CultureInfo.InvariantCulture),
-                            new Vector2(subX, -28f),
+                            new Vector2(subX, -RulerHeight),
                             new Vector2(1f, 258f),
                             new Color(0.1f, 0.13f, 0.15f, 0.45f)
                         );
@@ -665,8 +665,8 @@ namespace DAWCito.Diagnostics
                 "No active audio layer",
                 13,
                 FontStyle.Bold,
-                new Vector2(TrackAreaLeftX, -118f),
-                new Vector2(360f, RulerHeight),
+                new Vector2(24f, -118f),
+                new Vector2(360f, 28f),
                 new Color(0.72f, 0.84f, 0.88f, 1f)
             );
             text.alignment = TextAnchor.MiddleLeft;
@@ -677,7 +677,7 @@ namespace DAWCito.Diagnostics
             EnsureAudioTrack(layer);
 
             bool selected = layer.layerId == selectedTrackAreaLayerId;
-                int capturedLayerNumber = layer.layerNumber;
+                int layerNumber = layer.layerNumber;
 int trackCount = Mathf.Max(1, layer.audioTracks.Count);
             string layerId = layer.layerId;
 
@@ -692,7 +692,7 @@ int trackCount = Mathf.Max(1, layer.audioTracks.Count);
 
                 RectTransform header = CreateLayer(
                     trackAreaRoot,
-                    "TrackHeader_" + capturedLayerNumber + "_" + audioTrack.trackId,
+                    "TrackHeader_" + layerNumber + "_" + audioTrack.trackId,
                     new Vector2(6f, y),
                     new Vector2(82f, TrackAreaRowHeight - 2f),
                     rowColor
@@ -775,7 +775,7 @@ int trackCount = Mathf.Max(1, layer.audioTracks.Count);
 
                 RectTransform lane = CreateLayer(
                     trackAreaBackRoot,
-                    "Lane_" + capturedLayerNumber + "_" + audioTrack.trackId,
+                    "Lane_" + layerNumber + "_" + audioTrack.trackId,
                     new Vector2(0f, -30f - localTrackIndex * TrackAreaRowHeight),
                     new Vector2(1388f, TrackAreaRowHeight - 2f),
                     selected

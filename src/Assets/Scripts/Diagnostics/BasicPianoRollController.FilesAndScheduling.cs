@@ -493,10 +493,10 @@ namespace DAWCito.Diagnostics
                     }
                 }
 
-                IEnumerable<string> folders2;
-                try { folders2 = Directory.EnumerateDirectories(folder); }
-                catch { folders2 = Array.Empty<string>(); }
-                foreach (string child in folders2)
+                IEnumerable<string> subfolders;
+                try { subfolders = Directory.EnumerateDirectories(folder); }
+                catch { subfolders = Array.Empty<string>(); }
+                foreach (string child in subfolders)
                     folders.Push(child);
             }
             return count;
@@ -572,7 +572,7 @@ namespace DAWCito.Diagnostics
             float y = -10f;
             if (vst3BrowserScanRunning)
             {
-                CreateText(parent, "Scanning", "Scanning VST3 plugins asynchronously...", 12, FontStyle.Bold, new Vector2(14f, y), new Vector2(GridHeight, TrackAreaLeftX), new Color(1f, 0.78f, 0.45f, 1f)).alignment = TextAnchor.MiddleLeft;
+                CreateText(parent, "Scanning", "Scanning VST3 plugins asynchronously...", 12, FontStyle.Bold, new Vector2(14f, y), new Vector2(520f, 24f), new Color(1f, 0.78f, 0.45f, 1f)).alignment = TextAnchor.MiddleLeft;
                 y -= 34f;
             }
 
@@ -590,7 +590,7 @@ namespace DAWCito.Diagnostics
                 string marker = expanded ? "- " : "+ ";
                 string categoryTitle = marker + category + " (" + CountVst3Category(category) + ")";
                 string capturedCategory = category;
-                CreateButton(parent, "Category_" + i, categoryTitle, new Vector2(10f, y), new Vector2(806f, RulerHeight), () => ToggleVst3BrowserCategory(capturedCategory), "Expand or collapse this VST3 category.");
+                CreateButton(parent, "Category_" + i, categoryTitle, new Vector2(10f, y), new Vector2(806f, 28f), () => ToggleVst3BrowserCategory(capturedCategory), "Expand or collapse this VST3 category.");
                 y -= 34f;
 
                 if (!expanded)
@@ -605,8 +605,8 @@ namespace DAWCito.Diagnostics
                     bool selected = string.Equals(entry.path, selectedVst3Path, StringComparison.OrdinalIgnoreCase);
                     Color rowColor = loaded ? new Color(0.12f, 0.18f, 0.13f, 1f) : selected ? new Color(0.14f, 0.16f, 0.19f, 1f) : new Color(0.075f, 0.091f, 0.102f, 1f);
                     RectTransform row = CreateLayer(parent, "Plugin_" + e, new Vector2(22f, y), new Vector2(792f, 66f), rowColor);
-                    CreateText(row, "Name", entry.name + (loaded ? " [loaded]" : string.Empty), 12, FontStyle.Bold, new Vector2(10f, -6f), new Vector2(GridHeight, 22f), new Color(0.94f, 0.98f, 1f, 1f)).alignment = TextAnchor.MiddleLeft;
-                    CreateText(row, "Path", entry.path, 9, FontStyle.Normal, new Vector2(10f, -30f), new Vector2(610f, RulerHeight), new Color(0.72f, 0.80f, 0.84f, 1f)).alignment = TextAnchor.UpperLeft;
+                    CreateText(row, "Name", entry.name + (loaded ? " [loaded]" : string.Empty), 12, FontStyle.Bold, new Vector2(10f, -6f), new Vector2(520f, 22f), new Color(0.94f, 0.98f, 1f, 1f)).alignment = TextAnchor.MiddleLeft;
+                    CreateText(row, "Path", entry.path, 9, FontStyle.Normal, new Vector2(10f, -30f), new Vector2(610f, 28f), new Color(0.72f, 0.80f, 0.84f, 1f)).alignment = TextAnchor.UpperLeft;
                     Vst3Entry captured = entry;
                     CreateButton(row, "LoadVST3", "Load VST3", new Vector2(646f, -18f), new Vector2(118f, 30f), () => LoadVst3FromBrowser(captured), "Load this VST3 into the active piano roll layer and open its native GUI.");
                     y -= 72f;
@@ -616,7 +616,7 @@ namespace DAWCito.Diagnostics
 
         private float GetVst3BrowserContentHeight()
         {
-            float height = TrackAreaLeftX;
+            float height = 24f;
             List<string> categories = GetVst3BrowserCategories();
             foreach (string category in categories)
             {

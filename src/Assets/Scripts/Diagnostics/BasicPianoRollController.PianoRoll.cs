@@ -48,7 +48,7 @@ namespace DAWCito.Diagnostics
             {
                 EditSelectedLayerSamplerEnvelope("Release", layer => layer.samplerRelease = SamplerSliderToSeconds(value));
             });
-            samplerEnvelopeText = CreateText(parent, "SamplerEnvelopeText", string.Empty, 11, FontStyle.Normal, new Vector2(34f, -1660f), new Vector2(540f, TrackAreaLayersListRowHeight), new Color(0.82f, 0.93f, 1f, 1f));
+            samplerEnvelopeText = CreateText(parent, "SamplerEnvelopeText", string.Empty, 11, FontStyle.Normal, new Vector2(34f, -1660f), new Vector2(540f, 36f), new Color(0.82f, 0.93f, 1f, 1f));
             samplerEnvelopeText.alignment = TextAnchor.UpperLeft;
             samplerEnvelopeText.horizontalOverflow = HorizontalWrapMode.Wrap;
 
@@ -297,7 +297,7 @@ namespace DAWCito.Diagnostics
 
         void DrawVelocity()
         {
-            CreateText(velocityRoot, "VelocityTitle", "Velocity", 12, FontStyle.Bold, new Vector2(8f, -4f), new Vector2(VelocityHeight, 20f), new Color(0.88f, 0.92f, 0.94f, 1f));
+            CreateText(velocityRoot, "VelocityTitle", "Velocity", 12, FontStyle.Bold, new Vector2(8f, -4f), new Vector2(120f, 20f), new Color(0.88f, 0.92f, 0.94f, 1f));
             if (!velocityEditorActive)
             {
                 CreateText(velocityRoot, "VelocityDisabled", "Velocity editor hidden. Press Velocity to enable.", 11, FontStyle.Normal, new Vector2(128f, -4f), new Vector2(360f, 20f), new Color(0.7f, 0.78f, 0.8f, 1f)).alignment = TextAnchor.MiddleLeft;
