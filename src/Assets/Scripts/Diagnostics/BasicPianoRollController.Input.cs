@@ -403,7 +403,7 @@ namespace DAWCito.Diagnostics
                 return;
             }
 
-            int rows = Mathf.Max(12, Mathf.FloorToInt(492f / RowHeight));
+            int rows = Mathf.Max(12, Mathf.FloorToInt((GridHeight - RulerHeight) / RowHeight));
             int startPitch = Mathf.Clamp(highestMidiNote - pitchScrollSemitones, lowestMidiNote, highestMidiNote);
             int endPitch = Mathf.Max(lowestMidiNote, startPitch - rows + 1);
             float x = (dragNote.startBeat - viewStartBeat) * PixelsPerBeat;
@@ -436,13 +436,13 @@ namespace DAWCito.Diagnostics
 
         private void OnScreenHorizontalScroll(float value)
         {
-            float maxWidthPixels = Mathf.Max(0f, 500f);
+            float maxWidthPixels = Mathf.Max(0f, ContentWidth - 1600f);
             contentRoot.anchoredPosition = new Vector2(-value * maxWidthPixels, contentRoot.anchoredPosition.y);
         }
 
         private void OnScreenVerticalScroll(float value)
         {
-            float maxHeightPixels = Mathf.Max(0f, 1540f);
+            float maxHeightPixels = Mathf.Max(0f, ContentHeight - 900f);
             contentRoot.anchoredPosition = new Vector2(contentRoot.anchoredPosition.x, value * maxHeightPixels);
         }
 
@@ -537,14 +537,14 @@ namespace DAWCito.Diagnostics
                 return false;
             }
 
-            long px = manager.GetTimelinePositionSamples();
-            if (px < 0 || px == lastEnginePosition)
+            long positionSamples = manager.GetTimelinePositionSamples();
+            if (positionSamples < 0 || positionSamples == lastEnginePosition)
             {
                 return false;
             }
 
-            lastEnginePosition = px;
-            playheadBeat = SampleToBeat(px);
+            lastEnginePosition = positionSamples;
+            playheadBeat = SampleToBeat(positionSamples);
             return true;
         }
 
@@ -721,8 +721,8 @@ namespace DAWCito.Diagnostics
                     rightPeaks = new float[TrackAreaWaveformBars];
                     for (int bar = 0; bar < TrackAreaWaveformBars; bar++)
                     {
-                        long start = frameCount * bar / 256L;
-                        long end = frameCount * (bar + 1) / 256L;
+                        long start = frameCount * bar / TrackAreaWaveformBars;
+                        long end = frameCount * (bar + 1) / TrackAreaWaveformBars;
                         long span = Math.Max(1L, end - start);
                         long step = Math.Max(1L, span / 48L);
                         float leftMax = 0f;
@@ -771,7 +771,7 @@ namespace DAWCito.Diagnostics
                 return (reader.ReadByte() - 128) / 128f;
             }
 
-            if (bitsPerSample == ChannelRackStepCount)
+            if (bitsPerSample == 16)
             {
                 return reader.ReadInt16() / 32768f;
             }
@@ -781,7 +781,7 @@ namespace DAWCito.Diagnostics
                 int b0 = reader.ReadByte();
                 int b1 = reader.ReadByte();
                 int b2 = reader.ReadByte();
-                int value = b0 | (b1 << 8) | (b2 << ChannelRackStepCount);
+                int value = b0 | (b1 << 8) | (b2 << 16);
                 if ((value & 0x00800000) != 0)
                 {
                     value |= unchecked((int)0xFF000000);

@@ -327,7 +327,7 @@ namespace DAWCito.Diagnostics
                 w.Write(dataBytes);
                 for (int i = 0; i < frames; i++)
                 {
-                    short s = (short)(Math.Sin(1382.300767579509 * i / sampleRate) * 7000d);
+                    short s = (short)(Math.Sin(2.0 * Math.PI * 220.0 * i / sampleRate) * 7000d);
                     w.Write(s);
                     w.Write(s);
                 }
