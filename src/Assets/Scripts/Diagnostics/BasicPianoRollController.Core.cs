@@ -127,15 +127,15 @@ namespace DAWCito.Diagnostics
 
         private long BeatToSample(float beat)
         {
-            double seconds = 60.0 / Math.Max(1.0, bpm);
-            return (long)Math.Round(beat * seconds * sampleRate);
+            double secondsPerBeat = 60.0 / Math.Max(1.0, bpm);
+            return (long)Math.Round(beat * secondsPerBeat * sampleRate);
         }
 
         private float SampleToBeat(long samplePosition)
         {
-            double seconds = 60.0 / Math.Max(1.0, bpm);
+            double secondsPerBeat = 60.0 / Math.Max(1.0, bpm);
             double rate = Math.Max(1.0, sampleRate);
-            return (float)(samplePosition / rate / seconds);
+            return (float)(samplePosition / rate / secondsPerBeat);
         }
 
         private float BeatToSeconds(float beat)

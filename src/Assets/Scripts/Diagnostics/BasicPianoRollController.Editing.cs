@@ -133,25 +133,25 @@ namespace DAWCito.Diagnostics
             }
 
             bool loaded = false;
-            int trackId = TrackIdForLayer(layer);
+            int nativeTrackId = TrackIdForLayer(layer);
             if (IsVst3Path(layer.vstPath))
             {
-                loaded = audioManager.LoadVST3(PluginIdForLayer(layer), layer.vstPath, trackId);
+                loaded = audioManager.LoadVST3(PluginIdForLayer(layer), layer.vstPath, nativeTrackId);
             }
             else if (IsSupportedInstrumentPath(layer.vstPath))
             {
-                loaded = audioManager.LoadInstrumentToTrack(trackId, layer.vstPath, defaultInstrumentRootNote);
+                loaded = audioManager.LoadInstrumentToTrack(nativeTrackId, layer.vstPath, defaultInstrumentRootNote);
                 if (!loaded && Path.GetExtension(layer.vstPath).Equals(".wav", StringComparison.OrdinalIgnoreCase))
                 {
-                    audioManager.CreateSamplerInstrument(trackId);
-                    loaded = audioManager.LoadSample(trackId, layer.vstPath, defaultInstrumentRootNote);
+                    audioManager.CreateSamplerInstrument(nativeTrackId);
+                    loaded = audioManager.LoadSample(nativeTrackId, layer.vstPath, defaultInstrumentRootNote);
                 }
             }
 
             layer.vstLoaded = loaded;
             if (loaded)
             {
-                audioManager.SetMixerChannel(trackId, layer.volume, layer.pan, layer.mute, layer.solo);
+                audioManager.SetMixerChannel(nativeTrackId, layer.volume, layer.pan, layer.mute, layer.solo);
                 ApplySamplerEnvelopeToLayer(layer, false);
                 activeInstrument = layer.vstPath;
                 activeInstrumentFormat = IsVst3Path(layer.vstPath) ? "VST3" : Path.GetExtension(layer.vstPath).TrimStart('.').ToUpperInvariant();

@@ -152,10 +152,10 @@ namespace DAWCito.Diagnostics
 
         private Scrollbar CreateScrollbar(Transform parent, string name, Vector2 position, Vector2 size, bool vertical)
         {
-            RectTransform scrollBar = CreateLayer(parent, name, position, size, new Color(0.12f, 0.15f, 0.17f, 1f));
-            scrollBar.GetComponent<Image>().raycastTarget = true;
+            RectTransform scrollbarRect = CreateLayer(parent, name, position, size, new Color(0.12f, 0.15f, 0.17f, 1f));
+            scrollbarRect.GetComponent<Image>().raycastTarget = true;
 
-            RectTransform slidingArea = CreateLayer(scrollBar, "Sliding Area", Vector2.zero, size, new Color(0f, 0f, 0f, 0f));
+            RectTransform slidingArea = CreateLayer(scrollbarRect, "Sliding Area", Vector2.zero, size, new Color(0f, 0f, 0f, 0f));
             slidingArea.anchorMin = Vector2.zero;
             slidingArea.anchorMax = Vector2.one;
             slidingArea.offsetMin = Vector2.zero;
@@ -164,7 +164,7 @@ namespace DAWCito.Diagnostics
             RectTransform handle = CreateLayer(slidingArea, "Handle", Vector2.zero, vertical ? new Vector2(size.x, 84f) : new Vector2(84f, size.y), new Color(0.45f, 0.84f, 0.98f, 1f));
             handle.GetComponent<Image>().raycastTarget = true;
 
-            Scrollbar scrollbar = scrollBar.gameObject.AddComponent<Scrollbar>();
+            Scrollbar scrollbar = scrollbarRect.gameObject.AddComponent<Scrollbar>();
             scrollbar.direction = vertical ? Scrollbar.Direction.TopToBottom : Scrollbar.Direction.LeftToRight;
             scrollbar.targetGraphic = handle.GetComponent<Image>();
             scrollbar.handleRect = handle;

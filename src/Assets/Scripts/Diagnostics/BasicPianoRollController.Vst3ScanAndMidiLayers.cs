@@ -375,8 +375,7 @@ namespace DAWCito.Diagnostics
             Text ghostLabel = CreateText(row, "GhostLabel", "Ghost", 9, FontStyle.Normal, new Vector2(124f, -4f), new Vector2(42f, 20f), Color.white);
             ghostLabel.alignment = TextAnchor.MiddleLeft;
             CreateText(row, "Number", layer.layerNumber.ToString(CultureInfo.InvariantCulture), 10, FontStyle.Bold, new Vector2(170f, -4f), new Vector2(28f, 20f), new Color(1f, 0.78f, 0.45f, 1f));
-            string capturedInitialName = layer.layerName;
-            CreateInputField(row, "Name", capturedInitialName, new Vector2(202f, -4f), new Vector2(116f, 22f), (string value) => { RenameMidiLayer(capturedLayerId, value); });
+            CreateInputField(row, "Name", layer.layerName, new Vector2(202f, -4f), new Vector2(116f, 22f), (string value) => { RenameMidiLayer(capturedLayerId, value); });
             string vstText = string.IsNullOrWhiteSpace(layer.vstName) ? "VST: None" : "VST: " + Shorten(layer.vstName, 24);
             Text vst = CreateText(row, "VST", vstText, 9, FontStyle.Normal, new Vector2(326f, -4f), new Vector2(150f, 20f), new Color(0.83f, 0.92f, 0.94f, 1f));
             vst.alignment = TextAnchor.MiddleLeft;
