@@ -484,9 +484,8 @@ namespace DAWCito.Diagnostics
 
             PushUndo();
             ClearSelection();
-            foreach (PianoNoteModel source in CloneNotes(clipboard))
+            foreach (PianoNoteModel copy in CloneNotes(clipboard))
             {
-                PianoNoteModel copy = source;
                 copy.noteId = nextNoteId++;
                 copy.startBeat = SnapBeat(copy.startBeat + 1f);
                 copy.selected = true;
@@ -1451,10 +1450,10 @@ namespace DAWCito.Diagnostics
             RefreshAllPanels();
         }
 
-        private int ScheduleNotesToNative(List<PianoNoteModel> scheduled, bool applyProbability)
+        private int ScheduleNotesToNative(List<PianoNoteModel> notesToSchedule, bool applyProbability)
         {
             int count = 0;
-            foreach (PianoNoteModel note in scheduled)
+            foreach (PianoNoteModel note in notesToSchedule)
             {
                 if (note.muted)
                 {
@@ -1879,12 +1878,12 @@ namespace DAWCito.Diagnostics
             redoStack.Clear();
             while (undoStack.Count > 32)
             {
-                List<List<PianoNoteModel>> many = new List<List<PianoNoteModel>>(undoStack);
-                many.RemoveAt(many.Count - 1);
+                List<List<PianoNoteModel>> snapshots = new List<List<PianoNoteModel>>(undoStack);
+                snapshots.RemoveAt(snapshots.Count - 1);
                 undoStack.Clear();
-                for (int i = many.Count - 1; i >= 0; i--)
+                for (int i = snapshots.Count - 1; i >= 0; i--)
                 {
-                    undoStack.Push(many[i]);
+                    undoStack.Push(snapshots[i]);
                 }
             }
         }
@@ -2434,10 +2433,10 @@ namespace DAWCito.Diagnostics
 
         private Scrollbar CreateVerticalScrollbar(Transform parent, string name, Vector2 position, Vector2 dimensions)
         {
-            RectTransform scrollBar = CreateLayer(parent, name, position, dimensions, new Color(0.12f, 0.15f, 0.17f, 1f));
-            scrollBar.GetComponent<Image>().raycastTarget = true;
+            RectTransform scrollbarRect = CreateLayer(parent, name, position, dimensions, new Color(0.12f, 0.15f, 0.17f, 1f));
+            scrollbarRect.GetComponent<Image>().raycastTarget = true;
 
-            RectTransform slidingArea = CreateLayer(scrollBar, "Sliding Area", Vector2.zero, dimensions, new Color(0f, 0f, 0f, 0f));
+            RectTransform slidingArea = CreateLayer(scrollbarRect, "Sliding Area", Vector2.zero, dimensions, new Color(0f, 0f, 0f, 0f));
             slidingArea.anchorMin = Vector2.zero;
             slidingArea.anchorMax = Vector2.one;
             slidingArea.offsetMin = Vector2.zero;
@@ -2446,7 +2445,7 @@ namespace DAWCito.Diagnostics
             RectTransform handle = CreateLayer(slidingArea, "Handle", Vector2.zero, new Vector2(dimensions.x, 84f), new Color(0.45f, 0.84f, 0.98f, 1f));
             handle.GetComponent<Image>().raycastTarget = true;
 
-            Scrollbar scrollbar = scrollBar.gameObject.AddComponent<Scrollbar>();
+            Scrollbar scrollbar = scrollbarRect.gameObject.AddComponent<Scrollbar>();
             scrollbar.direction = Scrollbar.Direction.TopToBottom;
             scrollbar.targetGraphic = handle.GetComponent<Image>();
             scrollbar.handleRect = handle;
@@ -2906,19 +2905,19 @@ namespace DAWCito.Diagnostics
                 string chunkId = ReadAsciiAt(bytes, offset, 4);
                 int chunkSize = ReadInt32LE(bytes, offset + 4);
                 if (chunkSize < 0) break;
-                int data = offset + 8;
-                if (chunkId == "fmt " && data + Math.Min(chunkSize, 16) <= bytes.Length)
+                int chunkData = offset + 8;
+                if (chunkId == "fmt " && chunkData + Math.Min(chunkSize, 16) <= bytes.Length)
                 {
-                    channels = ReadUInt16LE(bytes, data + 2);
-                    sampleRate = ReadInt32LE(bytes, data + 4);
-                    bits = ReadUInt16LE(bytes, data + 14);
+                    channels = ReadUInt16LE(bytes, chunkData + 2);
+                    sampleRate = ReadInt32LE(bytes, chunkData + 4);
+                    bits = ReadUInt16LE(bytes, chunkData + 14);
                 }
                 else if (chunkId == "data" && channels > 0 && bits > 0)
                 {
                     int bytesPerFrame = Math.Max(1, channels * Math.Max(1, bits / 8));
                     frames = chunkSize / bytesPerFrame;
                 }
-                offset = data + chunkSize + (chunkSize & 1);
+                offset = chunkData + chunkSize + (chunkSize & 1);
             }
 
             return new InstrumentFormatInfo

@@ -10,7 +10,7 @@ using UnityEngine.UI;
 namespace DAWCito.Diagnostics
 {
     /// <summary>
-    /// Fase 3: timeline/arranger.
+    /// Timeline/arranger.
     /// </summary>
     public sealed class TimelineEditingFase3TestController : MonoBehaviour
     {
@@ -471,11 +471,11 @@ namespace DAWCito.Diagnostics
         private void EnsureCamera()
         {
             if (Camera.main != null) return;
-            var cam = new GameObject("Main Camera");
-            Camera camera = cam.AddComponent<Camera>();
+            var cameraObject = new GameObject("Main Camera");
+            Camera camera = cameraObject.AddComponent<Camera>();
             camera.clearFlags = CameraClearFlags.SolidColor;
             camera.backgroundColor = new Color(0.027f, 0.030f, 0.035f, 1f);
-            cam.tag = "MainCamera";
+            cameraObject.tag = "MainCamera";
         }
 
         private void EnsureEventSystem()
